@@ -117,6 +117,11 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Application
                         this.VideoMonitorNumber = 1;
                     }
 
+                    // showThumbnails: off unless either name is given (alone, or as true).
+                    Ixdalin.Utilities.CommandLineArgument<Boolean> boolArg = commandLine.ArgumentAsBool("t", false);
+                    Ixdalin.Utilities.CommandLineArgument<Boolean> boolArgLong = commandLine.ArgumentAsBool("showThumbnails", false);
+                    this.ShowThumbnails = boolArg.Value || boolArgLong.Value;
+
                     // language
                     strArg = commandLine.ArgumentAsString("l", String.Empty);
                     if (String.IsNullOrEmpty(strArg.Value))

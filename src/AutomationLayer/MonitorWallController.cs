@@ -169,9 +169,12 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.AutomationLayer
         {
             if (mediaStream != null)
             {
-                // The stream is a COM object; releasing it here frees the native reference now
-                // instead of waiting for garbage collection.
-                Marshal.ReleaseComObject(mediaStream);
+                // A COM stream is released here at once instead of waiting for garbage
+                // collection.
+                if (Marshal.IsComObject(mediaStream))
+                {
+                    Marshal.ReleaseComObject(mediaStream);
+                }
                 mediaStream = null;
             }
         }
@@ -396,11 +399,9 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.AutomationLayer
         private void ConnectionStateChangedDecoder(
             DeviceProxy deviceProxy)
         {
-            // The index check reads deviceProxy.VideoOutputs before the null check below, so a
-            // null proxy throws here rather than reaching the disconnected branch.
-            bool isCustomMonitorIndexValid =
-                videoMonitorNumber >= 1 &&
-                videoMonitorNumber <= deviceProxy.VideoOutputs.Count;
+            bool isCustomMonitorIndexValid = deviceProxy == null ||
+                (videoMonitorNumber >= 1 &&
+                videoMonitorNumber <= deviceProxy.VideoOutputs.Count);
             if (!IsDisposedOrInitiated() && deviceProxy != null)
             {
                 if (isCustomMonitorIndexValid &&

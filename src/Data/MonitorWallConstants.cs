@@ -1,6 +1,4 @@
 using Ixdalin.Vms.Client.MonitorWallControl.Data;
-using Ixdalin.Vms.Client.MonitorWallControl.Model;
-using Ixdalin.Vms.Client.MonitorWallControl.Model.VsdkWrapper;
 using Ixdalin.VideoSDK.GCALib;
 
 namespace Ixdalin.Vms.Client.MonitorWallControl.Data

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using Ixdalin.Vms.Client.MonitorWallControl.Application;
 using CameraInfo = Ixdalin.Vms.Client.MonitorWallControl.Data.CameraInfo;
-using Ixdalin.Vms.Client.MonitorWallControl.XmlSerializationHelper;
 using Ixdalin.VideoSDK.Device;
 using log4net;
 

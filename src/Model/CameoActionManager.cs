@@ -1,8 +1,9 @@
 using System;
 using System.Collections.Generic;
 using Ixdalin.Vms.Client.MonitorWallControl.Data.CameraInfo;
-using Ixdalin.Vms.Client.MonitorWallControl.ViewModel;
-using Ixdalin.Vms.Client.MonitorWallControl.ViewModel.Helper;
+using Ixdalin.Vms.Client.MonitorWallControl.AutomationLayer;
+using DragDropData = Ixdalin.Vms.Client.MonitorWallControl.Data.DragDropData;
+using Helper = Ixdalin.Vms.Client.MonitorWallControl.ViewModel.Helper;
 using log4net;
 using DragDropDataReader = Ixdalin.Vms.Client.MonitorWallControl.Data.DragDropData.DragDropDataReader;
 

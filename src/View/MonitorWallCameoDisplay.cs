@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using Ixdalin.Vms.Client.MonitorWallControl.Data;
+using CameraInfo = Ixdalin.Vms.Client.MonitorWallControl.Data.CameraInfo;
 
 namespace Ixdalin.Vms.Client.MonitorWallControl.View
 {

@@ -7,6 +7,8 @@ using System.Windows.Forms;
 using Ixdalin.Vms.Client.MonitorWallControl.AutomationLayer;
 using Ixdalin.Vms.Client.MonitorWallControl.Data;
 using Ixdalin.Vms.Client.MonitorWallControl.DeviceLayer;
+using CameraInfo = Ixdalin.Vms.Client.MonitorWallControl.Data.CameraInfo;
+using NoWheelComboBox = Ixdalin.Vms.Client.MonitorWallControl.Gui.NoWheelComboBox;
 using Ixdalin.VideoSDK.CameoLib;
 using Ixdalin.VideoSDK.GCALib;
 using log4net;

@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using log4net;
 
-namespace MonitorWallControl.AutomationLayer
+namespace Ixdalin.Vms.Client.MonitorWallControl.AutomationLayer
 {
     /// <summary>
     /// The worker thread starts in the constructor and calls OnWork once per wait period until a

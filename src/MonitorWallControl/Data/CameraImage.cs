@@ -1,8 +1,8 @@
 using System;
 using System.Drawing;
-using MonitorWallControl.Application;
+using Ixdalin.Vms.Client.MonitorWallControl.Application;
 
-namespace MonitorWallControl.Data
+namespace Ixdalin.Vms.Client.MonitorWallControl.Data
 {
     /// <summary>
     /// Cache entry for one camera input: holds the newest snapshot, plus timestamps used for

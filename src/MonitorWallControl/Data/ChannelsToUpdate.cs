@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 
-namespace MonitorWallControl.Data
+namespace Ixdalin.Vms.Client.MonitorWallControl.Data
 {
     /// <summary>
     /// stores and returns all changed channels (cameos) without duplications; thread safe

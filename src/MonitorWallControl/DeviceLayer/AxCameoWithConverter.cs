@@ -3,7 +3,7 @@ using System.Windows.Forms;
 using Ixdalin.VideoSDK.AxCameoLib;
 using Ixdalin.VideoSDK.CameoLib;
 
-namespace MonitorWallControl.DeviceLayer
+namespace Ixdalin.Vms.Client.MonitorWallControl.DeviceLayer
 {
     internal sealed class AxCameoWithConverter : AxCameo
     {

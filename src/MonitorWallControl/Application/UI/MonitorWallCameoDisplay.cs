@@ -1,9 +1,10 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using MonitorWallControl.Data;
+using Ixdalin.Vms.Client.MonitorWallControl.Data;
+using CameraInfo = Ixdalin.Vms.Client.MonitorWallControl.Data.CameraInfo;
 
-namespace MonitorWallControl.Application.UI
+namespace Ixdalin.Vms.Client.MonitorWallControl.Application.UI
 {
     /// <summary>
     /// Draws one monitor tile in layers: border and title bar, content background with snapshot and
