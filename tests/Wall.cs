@@ -1,0 +1,80 @@
+using System;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Ixdalin.Vms.Client.MonitorWallControl.Application.UI;
+using Ixdalin.Vms.Client.MonitorWallControl.AutomationLayer;
+using Ixdalin.Vms.Client.MonitorWallControl.DeviceLayer;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Ixdalin.Vms.Client.MonitorWallControl.Tests
+{
+    /// <summary>
+    /// The main window started as Program starts it, with a way to reach its parts.
+    /// </summary>
+    internal sealed class Wall : IDisposable
+    {
+        internal readonly MonitorWallUI Ui = new MonitorWallUI();
+
+        internal Wall(string connectionString, int maxChannelCount = -1, int videoMonitorNumber = 1, bool showThumbnails = false, int instanceNumber = 1)
+        {
+            Ui.Startup(connectionString, maxChannelCount, videoMonitorNumber, showThumbnails, instanceNumber);
+        }
+
+        internal MonitorWallController Controller
+        {
+            get { return (MonitorWallController)Field(Ui, "controller"); }
+        }
+
+        internal VideoOutputManager OutputManager
+        {
+            get { return (VideoOutputManager)Field(Controller, "vsdkOutputMgr"); }
+        }
+
+        internal Control Part(string name)
+        {
+            return Ui.Controls[name];
+        }
+
+        internal string Status
+        {
+            get { return Part("lableDecoderConnected").Text; }
+        }
+
+        internal Wall Connected()
+        {
+            WaitFor(() => Controller.IsDecoderConnected());
+            return this;
+        }
+
+        internal static object Field(object owner, string name)
+        {
+            return owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+        }
+
+        internal static object Call(object owner, string name, params object[] args)
+        {
+            return owner.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(owner, args);
+        }
+
+        internal static void WaitFor(Func<bool> condition, int seconds = 10)
+        {
+            DateTime until = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > until)
+                {
+                    throw new TimeoutException("Condition not met in time.");
+                }
+                Thread.Sleep(20);
+            }
+        }
+
+        public void Dispose()
+        {
+            Ui.Dispose();
+        }
+    }
+}
