@@ -347,8 +347,13 @@ namespace Ixdalin.VideoSDK.Live
             lock (SimulatedDevice.Sync)
             {
                 SimulatedDevice device = deviceProxy.CheckUsable();
-                MediaSession oldSession = device.Sessions[outputIndex, channelIndex]
-                    ?? new MediaSession(string.Empty, 0, 0);
+                MediaSession oldSession = device.Sessions[outputIndex, channelIndex];
+                if (oldSession == null)
+                {
+                    // An empty channel has nothing to disconnect and raises no event.
+                    return;
+                }
+
                 device.Sessions[outputIndex, channelIndex] = null;
                 foreach (DeviceProxy proxy in device.GetProxies())
                 {
