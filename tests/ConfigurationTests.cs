@@ -1,3 +1,4 @@
+using System.Threading;
 using Ixdalin.Vms.Client.MonitorWallControl.Application;
 using Xunit;
 
@@ -58,6 +59,36 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Tests
             Assert.Equal("127.0.0.1", config.ConnectionString);
             Assert.Equal(-1, config.MaxChannelCount);
             Assert.StartsWith("Failed ReadFromCommandLine;", error);
+        }
+
+        [Fact]
+        public void SecondInstanceForTheSameDecoderGetsTheNextFreeNumber()
+        {
+            // Each instance takes its number on its own thread, as each program does on its main
+            // thread; Mono frees an owned mutex's name only once its thread has ended.
+            string error;
+            Configuration first = new Configuration();
+            first.ReadFromCommandLine(new[] { "-c", "127.0.2.8" }, out error);
+            Thread firstInstance = new Thread(() => first.GetInstanceNumber());
+            firstInstance.Start();
+            firstInstance.Join();
+            Configuration second = new Configuration();
+            second.ReadFromCommandLine(new[] { "-c", "rtsp://user:pw@127.0.2.8" }, out error);
+            Configuration other = new Configuration();
+            other.ReadFromCommandLine(new[] { "-c", "127.0.2.9" }, out error);
+
+            Assert.Equal(1, first.GetInstanceNumber());
+            Assert.Equal(2, second.GetInstanceNumber());
+            Assert.Equal(1, other.GetInstanceNumber());
+
+            first.Dispose();
+            Configuration third = new Configuration();
+            third.ReadFromCommandLine(new[] { "-c", "127.0.2.8" }, out error);
+            Assert.Equal(1, third.GetInstanceNumber());
+
+            second.Dispose();
+            third.Dispose();
+            other.Dispose();
         }
     }
 }
