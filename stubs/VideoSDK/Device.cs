@@ -210,33 +210,17 @@ namespace Ixdalin.VideoSDK.Device
     /// <summary>
     /// The video outputs of a device, indexed from 1.
     /// </summary>
-    public class VideoOutputs
+    public class VideoOutputs : NumberedItems<VideoOutput>
     {
-        private readonly List<VideoOutput> items;
-
-        internal VideoOutputs(List<VideoOutput> items)
+        internal VideoOutputs(List<VideoOutput> items) : base(items)
         {
-            this.items = items;
-        }
-
-        public int Count
-        {
-            get
-            {
-                return items.Count;
-            }
         }
 
         public VideoOutput this[int index]
         {
             get
             {
-                if (index < 1 || index > items.Count)
-                {
-                    throw new ArgumentOutOfRangeException("index", index, "Video outputs are numbered from 1 to Count.");
-                }
-
-                return items[index - 1];
+                return At(index);
             }
         }
     }
@@ -244,33 +228,17 @@ namespace Ixdalin.VideoSDK.Device
     /// <summary>
     /// The video inputs (cameras) of an encoder, indexed from 1; an index past Count is refused.
     /// </summary>
-    public class VideoInputs
+    public class VideoInputs : NumberedItems<VideoInput>
     {
-        private readonly List<VideoInput> items;
-
-        internal VideoInputs(List<VideoInput> items)
+        internal VideoInputs(List<VideoInput> items) : base(items)
         {
-            this.items = items;
-        }
-
-        public int Count
-        {
-            get
-            {
-                return items.Count;
-            }
         }
 
         public VideoInput this[uint index]
         {
             get
             {
-                if (index < 1 || index > items.Count)
-                {
-                    throw new ArgumentOutOfRangeException("index", index, "Video inputs are numbered from 1 to Count.");
-                }
-
-                return items[(int)index - 1];
+                return At(index);
             }
         }
     }

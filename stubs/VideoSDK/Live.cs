@@ -4,7 +4,6 @@
 // stand-in's dispatcher thread.
 
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using Ixdalin.VideoSDK.Device;
 using Ixdalin.VideoSDK.GCALib;
@@ -97,39 +96,12 @@ namespace Ixdalin.VideoSDK.Live
     }
 
     /// <summary>
-    /// The layouts of a decoder output, indexed from 1.
+    /// The layouts of a decoder output.
     /// </summary>
-    public class DisplayLayouts : IEnumerable<DisplayLayout>
+    public class DisplayLayouts : NumberedItems<DisplayLayout>
     {
-        public int Count
+        internal DisplayLayouts() : base(new List<DisplayLayout>(DisplayLayout.All))
         {
-            get
-            {
-                return DisplayLayout.All.Length;
-            }
-        }
-
-        public DisplayLayout this[int index]
-        {
-            get
-            {
-                if (index < 1 || index > DisplayLayout.All.Length)
-                {
-                    throw new ArgumentOutOfRangeException("index", index, "Layouts are numbered from 1 to Count.");
-                }
-
-                return DisplayLayout.All[index - 1];
-            }
-        }
-
-        public IEnumerator<DisplayLayout> GetEnumerator()
-        {
-            return ((IEnumerable<DisplayLayout>)DisplayLayout.All).GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
         }
     }
 
@@ -231,44 +203,18 @@ namespace Ixdalin.VideoSDK.Live
     /// <summary>
     /// The channels of an output, indexed from 1; enumeration gives them from 1 to Count.
     /// </summary>
-    public class VideoOutputChannels : IEnumerable<VideoOutputChannel>
+    public class VideoOutputChannels : NumberedItems<VideoOutputChannel>
     {
-        private readonly List<VideoOutputChannel> items;
-
-        internal VideoOutputChannels(List<VideoOutputChannel> items)
+        internal VideoOutputChannels(List<VideoOutputChannel> items) : base(items)
         {
-            this.items = items;
-        }
-
-        public int Count
-        {
-            get
-            {
-                return items.Count;
-            }
         }
 
         public VideoOutputChannel this[short index]
         {
             get
             {
-                if (index < 1 || index > items.Count)
-                {
-                    throw new ArgumentOutOfRangeException("index", index, "Channels are numbered from 1 to Count.");
-                }
-
-                return items[index - 1];
+                return At(index);
             }
-        }
-
-        public IEnumerator<VideoOutputChannel> GetEnumerator()
-        {
-            return items.GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
         }
     }
 

@@ -3,6 +3,7 @@
 // network traffic is made, every answer is computed from the addresses and calls it is given.
 
 using System;
+using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Net;
@@ -12,6 +13,47 @@ using Ixdalin.VideoSDK.Device;
 
 namespace Ixdalin.VideoSDK
 {
+    /// <summary>
+    /// Items of a device numbered from 1 to Count, as the SDK's collections are.
+    /// </summary>
+    public abstract class NumberedItems<T> : IEnumerable<T>
+    {
+        private readonly List<T> items;
+
+        internal NumberedItems(List<T> items)
+        {
+            this.items = items;
+        }
+
+        public int Count
+        {
+            get
+            {
+                return items.Count;
+            }
+        }
+
+        protected T At(long number)
+        {
+            if (number < 1 || number > items.Count)
+            {
+                throw new ArgumentOutOfRangeException("index", number, "Items are numbered from 1 to Count.");
+            }
+
+            return items[(int)number - 1];
+        }
+
+        public IEnumerator<T> GetEnumerator()
+        {
+            return items.GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+    }
+
     /// <summary>
     /// Lets a test make a simulated device go away and come back. Addresses are given the way the
     /// program reduces a connection string (for example "127.0.0.1" or "localhost").
