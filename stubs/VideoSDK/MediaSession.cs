@@ -18,12 +18,12 @@ namespace Ixdalin.VideoSDK
         }
 
         /// <summary>
-        /// The encoder connection string the stream came from; empty for an empty session.
+        /// The encoder connection string the stream came from.
         /// </summary>
         public string SourceURL { get; private set; }
 
         /// <summary>
-        /// The encoder input the stream came from; 0 for an empty session.
+        /// The encoder input the stream came from.
         /// </summary>
         public int SourceID { get; private set; }
 
