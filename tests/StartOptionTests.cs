@@ -90,6 +90,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Tests
             string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Vendor\VMS");
             string file = Path.Combine(folder, "MonitorWallControl.cfg");
             Directory.CreateDirectory(folder);
+            string kept = File.Exists(file) ? File.ReadAllText(file) : null;
             File.WriteAllText(file, "70001\tLoading bay\trtsp://127.0.2.7/rtsp_tunnel\t1\n");
             try
             {
@@ -102,7 +103,14 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Tests
             }
             finally
             {
-                File.Delete(file);
+                if (kept == null)
+                {
+                    File.Delete(file);
+                }
+                else
+                {
+                    File.WriteAllText(file, kept);
+                }
             }
         }
     }
