@@ -1,4 +1,3 @@
-using System;
 using Ixdalin.VideoSDK.Device;
 
 namespace Ixdalin.Vms.Client.MonitorWallControl.DeviceLayer

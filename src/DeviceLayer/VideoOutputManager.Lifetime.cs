@@ -1,6 +1,5 @@
 namespace Ixdalin.Vms.Client.MonitorWallControl.DeviceLayer
 {
-    using System;
     using System.Collections.Generic;
     using Ixdalin.VideoSDK.Device;
     using Ixdalin.VideoSDK.Live;

@@ -271,9 +271,8 @@ namespace Ixdalin.VideoSDK.Live
                 MediaSession oldSession = device.Sessions[outputIndex, channelIndex];
                 MediaSession newSession = new MediaSession(stream.ConnectionString, (int)stream.Input, stream.Encoder);
                 device.Sessions[outputIndex, channelIndex] = newSession;
-                foreach (DeviceProxy proxy in device.GetProxies())
+                foreach (VideoOutputChannel channel in SameChannelOfEachProxy(device))
                 {
-                    VideoOutputChannel channel = proxy.VideoOutputs[outputIndex + 1].Channels[(short)(channelIndex + 1)];
                     if (oldSession != null)
                     {
                         EventDispatcher.Post(() => channel.RaiseDisconnection(oldSession, 0));
@@ -285,8 +284,8 @@ namespace Ixdalin.VideoSDK.Live
         }
 
         /// <summary>
-        /// Clears this channel and raises Disconnection with the old session, or with an empty
-        /// session when none was shown.
+        /// Clears this channel and raises Disconnection with the old session; an empty channel
+        /// raises nothing.
         /// </summary>
         public void Disconnect()
         {
@@ -301,12 +300,25 @@ namespace Ixdalin.VideoSDK.Live
                 }
 
                 device.Sessions[outputIndex, channelIndex] = null;
-                foreach (DeviceProxy proxy in device.GetProxies())
+                foreach (VideoOutputChannel channel in SameChannelOfEachProxy(device))
                 {
-                    VideoOutputChannel channel = proxy.VideoOutputs[outputIndex + 1].Channels[(short)(channelIndex + 1)];
                     EventDispatcher.Post(() => channel.RaiseDisconnection(oldSession, 0));
                 }
             }
+        }
+
+        /// <summary>
+        /// This channel as seen through each connected proxy of the device. Call under Sync.
+        /// </summary>
+        private List<VideoOutputChannel> SameChannelOfEachProxy(SimulatedDevice device)
+        {
+            var channels = new List<VideoOutputChannel>();
+            foreach (DeviceProxy proxy in device.GetProxies())
+            {
+                channels.Add(proxy.VideoOutputs[outputIndex + 1].Channels[(short)(channelIndex + 1)]);
+            }
+
+            return channels;
         }
 
         private void RaiseConnection(MediaSession mediaSession)
