@@ -15,7 +15,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Tests
                 Wall.WaitFor(() => wall.Status == "Connected to 127.0.0.2/config - monitor 1");
                 ComboBox layouts = (ComboBox)wall.Part("cbLayout");
                 Assert.True(layouts.Enabled);
-                Assert.Equal(new[] { "1 x 1", "2 x 2", "3 x 3", "4 x 4", "2 x 2 + 4 (bottom right)" },
+                Assert.Equal(new[] { "1 x 1", "2 x 2", "3 x 3", "4 x 4", "1 x 1 + 7 (bottom right)" },
                     layouts.Items.Cast<Layout>().Select(l => l.LayoutName).ToArray());
                 Assert.Equal("2 x 2", layouts.Text);
                 Assert.Equal(16u, wall.Controller.ChannelCount());
@@ -35,6 +35,15 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Tests
                 Assert.Equal(3, table.ColumnCount);
                 Assert.Equal(3, table.RowCount);
                 Assert.Equal(0x0003, wall.OutputManager.GetCurrentLayoutId());
+
+                // One big cameo over the top-left 3x3 cells, 7 thumbnails at the right and bottom.
+                layouts.SelectedItem = layouts.Items.Cast<Layout>().Single(l => l.LayoutName == "1 x 1 + 7 (bottom right)");
+                Assert.Equal(4, table.ColumnCount);
+                Assert.Equal(4, table.RowCount);
+                LayoutMapper mapper = (LayoutMapper)Wall.Field(wall.Ui, "layoutMapper");
+                Assert.Equal(0, mapper.CalculateChannelIndexFromGridIndex(mapper.GetGridIndexFromPosition(1, 1)));
+                Assert.Equal(0, mapper.CalculateChannelIndexFromGridIndex(mapper.GetGridIndexFromPosition(2, 2)));
+                Assert.Equal(4, mapper.CalculateChannelIndexFromGridIndex(mapper.GetGridIndexFromPosition(0, 3)));
             }
         }
 

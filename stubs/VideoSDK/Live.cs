@@ -36,8 +36,8 @@ namespace Ixdalin.VideoSDK.Live
         private static readonly string[] CornerNames = { "top left", "bottom left", "bottom right", "top right" };
 
         /// <summary>
-        /// The layouts every simulated output offers: plain grids, one with thumbnails at the
-        /// bottom right and one with thumbnails at the top left.
+        /// The layouts every simulated output offers: plain grids, and one big cameo (rows field 1)
+        /// with 7 thumbnails at the bottom right or at the top left.
         /// </summary>
         internal static readonly DisplayLayout[] All = new DisplayLayout[]
         {
@@ -45,8 +45,8 @@ namespace Ixdalin.VideoSDK.Live
             new DisplayLayout(0x0002),
             new DisplayLayout(0x0003),
             new DisplayLayout(0x0004),
-            new DisplayLayout(0x0242),
-            new DisplayLayout(0x0042)
+            new DisplayLayout(0x0271),
+            new DisplayLayout(0x0071)
         };
 
         private DisplayLayout(int layoutId)
