@@ -29,7 +29,12 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Tests
             {
                 ComboBox layouts = (ComboBox)wall.Part("cbLayout");
                 Wall.WaitFor(() => layouts.Text == "2 x 2");
+                // The decoder's layout event comes back on another thread; each choice waits for it,
+                // so a late event can't reselect the layout under the next one.
+                int reported = 0;
+                wall.OutputManager.SelectedLayoutChanged += id => reported = id;
                 layouts.SelectedItem = layouts.Items.Cast<Layout>().Single(l => l.LayoutName == "3 x 3");
+                Wall.WaitFor(() => reported == 0x0003);
 
                 TableLayoutPanel table = (TableLayoutPanel)wall.Part("tableLayout");
                 Assert.Equal(3, table.ColumnCount);
@@ -38,6 +43,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Tests
 
                 // One big cameo over the top-left 3x3 cells, 7 thumbnails at the right and bottom.
                 layouts.SelectedItem = layouts.Items.Cast<Layout>().Single(l => l.LayoutName == "1 x 1 + 7 (bottom right)");
+                Wall.WaitFor(() => reported == 0x0271);
                 Assert.Equal(4, table.ColumnCount);
                 Assert.Equal(4, table.RowCount);
                 LayoutMapper mapper = (LayoutMapper)Wall.Field(wall.Ui, "layoutMapper");
