@@ -1,10 +1,12 @@
 using System;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using Ixdalin.VideoSDK;
 using Ixdalin.VideoSDK.Device;
 using Ixdalin.Vms.Client.MonitorWallControl.AutomationLayer;
+using Ixdalin.Vms.Client.MonitorWallControl.Data.CameraInfo;
 using Ixdalin.Vms.Client.MonitorWallControl.Data.DragDropData;
 using Xunit;
 using State = Ixdalin.Vms.Client.MonitorWallControl.Data.CameraInfo.CameoConnection.ConnectionState;
@@ -39,6 +41,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Tests
             using (Wall wall = new Wall("127.0.1.1").Connected())
             {
                 MonitorWallController controller = wall.Controller;
+                Assert.False(controller.HandleDragAndDrop(-2, 4, DropOf("127.0.1.2")));
                 Assert.True(controller.HandleDragAndDrop(2, 4, DropOf("127.0.1.2")));
 
                 Wall.WaitFor(() => controller.GetState(2) == State.Connected && controller.GetState(3) == State.Connected);
@@ -101,6 +104,31 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Tests
                 Wall.WaitFor(() => controller.GetDisplayString(1) == "Entrance");
                 Assert.True(controller.IsSequence(1));
             }
+
+            DragDropDataReader reader = new DragDropDataReader();
+            reader.Read(DropOf("127.0.1.7", sequence + sequence));
+            Assert.Equal(new[] { 3, 3 }, reader.SequenceList.Select(item => item.SequenceSteps.Count));
+        }
+
+        [Fact]
+        public void SequenceDroppedOnTheLastCellIsNotHeldByAHiddenChannel()
+        {
+            const string hiddenSequence =
+                "<Sequence><Step StepNumber=\"1\" DwellTime=\"120\"><Action ActionNumber=\"1\" CameraIdRef=\"c2\" /></Step></Sequence>";
+            const string twoCells =
+                "<Sequence>" +
+                "<Step StepNumber=\"1\" DwellTime=\"1\"><Action ActionNumber=\"1\" CameraIdRef=\"c1\" /><Action ActionNumber=\"2\" CameraIdRef=\"c2\" /></Step>" +
+                "<Step StepNumber=\"2\" DwellTime=\"1\"><Action ActionNumber=\"1\" CameraIdRef=\"c2\" /><Action ActionNumber=\"2\" CameraIdRef=\"c1\" /></Step>" +
+                "</Sequence>";
+            using (Wall wall = new Wall("127.0.1.17").Connected())
+            {
+                MonitorWallController controller = wall.Controller;
+                Assert.True(controller.HandleDragAndDrop(4, 16, DropOf("127.0.1.18", hiddenSequence)));
+                Assert.True(controller.HandleDragAndDrop(3, 4, DropOf("127.0.1.18", twoCells)));
+
+                Wall.WaitFor(() => controller.GetDisplayString(3) == "Entrance");
+                Wall.WaitFor(() => controller.GetDisplayString(3) == "Yard");
+            }
         }
 
         [Fact]
@@ -141,6 +169,8 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Tests
                 Wall.WaitFor(() => wall.Status == "Not connected!");
                 Assert.False(controller.IsDecoderConnected());
                 Assert.Equal(0u, controller.ChannelCount());
+                Assert.False(controller.DisconnectAllChannels());
+                controller.AddCameraConfigurationIfNew(new CameoInfo());
 
                 DeviceSimulator.Restore("127.0.1.10");
                 controller.CheckConnectionToDecoder();

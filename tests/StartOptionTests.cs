@@ -72,8 +72,9 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Tests
                 Assert.Equal("5.0001", gate.LogicalNumber);
                 Assert.Equal("rtsp://admin:pw@127.0.2.5/rtsp_tunnel", cameras.GetConnectionString("127.0.2.5/rtsp_tunnel"));
 
-                File.WriteAllText(file, "50009\tBack gate\trtsp://admin:pw@127.0.2.5/rtsp_tunnel\t2\n");
+                File.WriteAllText(file, "50009\tBack gate\trtsp://admin:new@127.0.2.5/rtsp_tunnel\t2\n");
                 Wall.WaitFor(() => cameras.Get("127.0.2.5/rtsp_tunnel___2").CameraName == "Back gate");
+                Assert.Equal("rtsp://admin:new@127.0.2.5/rtsp_tunnel", cameras.GetConnectionString("127.0.2.5/rtsp_tunnel"));
             }
             Directory.Delete(folder, true);
         }

@@ -1,5 +1,8 @@
+using System;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.Drawing;
+using System.IO;
 using System.Windows.Forms;
 using Ixdalin.Vms.Client.MonitorWallControl.Application;
 using Ixdalin.Vms.Client.MonitorWallControl.Application.UI;
@@ -27,6 +30,17 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Tests
                 Assert.IsType<AxHost.State>(new ComponentResourceManager(typeof(MonitorWallUI)).GetObject("axCameo1.OcxState"));
             }
             config.Dispose();
+        }
+
+        [Fact]
+        public void UnknownLanguageKeepsTheSystemCultureAndStarts()
+        {
+            ProcessStartInfo start = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MonitorWallControl.exe"), "-c 127.0.2.10 -l xx-INVALID") { UseShellExecute = false };
+            using (Process program = Process.Start(start))
+            {
+                Assert.False(program.WaitForExit(3000));
+                program.Kill();
+            }
         }
 
         [Fact]

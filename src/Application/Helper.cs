@@ -88,17 +88,17 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Application
                 ipAddress = connectionString;
                 const String AT = "@";
                 const String DBSLASH = "://";
-                // Only the first '@' counts, so a password containing '@' splits the string
-                // wrongly.
-                Int32 indexAt = ipAddress.IndexOf(AT, StringComparison.OrdinalIgnoreCase);
+                // The last '@' ends the credentials, so a password may contain '@'.
+                Int32 indexAt = ipAddress.LastIndexOf(AT, StringComparison.OrdinalIgnoreCase);
                 Int32 indexDbSlash = ipAddress.IndexOf(DBSLASH, StringComparison.OrdinalIgnoreCase);
                 if (indexAt > -1)
                 {
                     // Found '@'
                     ipAddress = connectionString.Remove(0, indexAt + AT.Length);    // Try to extract the IP address
-                    if (indexDbSlash > -1)
+                    // Without a protocol prefix the credentials start at the beginning.
+                    if (indexDbSlash < indexAt)
                     {
-                        Int32 indexUserStart = indexDbSlash + DBSLASH.Length;
+                        Int32 indexUserStart = indexDbSlash > -1 ? indexDbSlash + DBSLASH.Length : 0;
                         Int32 len = indexAt - indexUserStart;
                         String userAndPwd = connectionString.Substring(indexUserStart, len);
                         // The first ':' splits user from password, so a password may contain ':'

@@ -22,12 +22,19 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Application
 
             string language = config.Language;
             // Culture is set before any logging or UI is created, so formatted output and
-            // resources on this thread follow the requested language; an empty setting keeps the
-            // system culture.
+            // resources on this thread follow the requested language; an empty setting or a name
+            // the system does not know keeps the system culture, and the latter is logged below.
             if(!string.IsNullOrEmpty(language))
             {
-                Thread.CurrentThread.CurrentCulture = CultureInfo.GetCultureInfo(language);
-                Thread.CurrentThread.CurrentUICulture = CultureInfo.GetCultureInfo(language);
+                try
+                {
+                    Thread.CurrentThread.CurrentCulture = CultureInfo.GetCultureInfo(language);
+                    Thread.CurrentThread.CurrentUICulture = CultureInfo.GetCultureInfo(language);
+                }
+                catch (CultureNotFoundException ex)
+                {
+                    errorMessage += ex.Message;
+                }
             }
 
             int instanceNumber = config.GetInstanceNumber();

@@ -27,6 +27,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.AutomationLayer
         public CameoActionManager(IMonitorWallController controller) : base(Logger, "CameoActionManager")
         {
             this.controller = controller;
+            StartWorkerThread();
         }
 
         /// <summary>
@@ -213,10 +214,8 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.AutomationLayer
                                 actionSequenceStep.SetDwellTime(sequenceItem.DwellTime);
 
                                 // Each step links to every other channel that receives part of the
-                                // same drop, capped at the channel count. The cap uses
-                                // CameoActions.Count rather than numberOfVisibleCameos, so the
-                                // links can include channels that got no steps.
-                                for (var localChannelIndex = (uint)channelStartIndex; (localChannelIndex < channelStartIndex + numberOfSequences) && (localChannelIndex < CameoActions.Count); localChannelIndex++)
+                                // same drop, capped at the visible tiles and the channel count.
+                                for (var localChannelIndex = (uint)channelStartIndex; (localChannelIndex < channelStartIndex + numberOfSequences) && (localChannelIndex < numberOfVisibleCameos) && (localChannelIndex < CameoActions.Count); localChannelIndex++)
                                 {
                                     if (localChannelIndex == channelIndex) continue;
                                     actionSequenceStep.CameosOfThisSequence.Add(localChannelIndex);
@@ -237,9 +236,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.AutomationLayer
                         for (var cameraIndex = 0; cameraIndex < numberOfCameras; cameraIndex++)
                         {
                             var channelIndex = channelStartIndex + cameraIndex;
-                            // Unlike the sequence path there is no channelIndex > -1 check here,
-                            // so a negative channelStartIndex would make the list index throw.
-                            if (channelIndex < numberOfVisibleCameos && channelIndex < CameoActions.Count)
+                            if (channelIndex < numberOfVisibleCameos && channelIndex > -1 && channelIndex < CameoActions.Count)
                             {
                                 RemoveDependencies(channelIndex);
                                 ClearChannel(channelIndex);

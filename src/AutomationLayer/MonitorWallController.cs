@@ -229,7 +229,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.AutomationLayer
         public void AddCameraConfigurationIfNew(
             CameraInfo.CameoInfo camera)
         {
-            if (!IsDisposedOrInitiated())
+            if (!IsDisposedOrInitiated() && vsdkOutputMgr != null)
             {
                 vsdkOutputMgr.CameoMappingList.AddCameraConfigurationIfNew(camera);
             }
@@ -286,7 +286,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.AutomationLayer
         internal bool DisconnectAllChannels()
         {
             bool isSomeCameoinMonitorWall = false;
-            if (!IsDisposedOrInitiated())
+            if (!IsDisposedOrInitiated() && vsdkOutputMgr != null)
             {
                 for (int channelIndex = 0;
                 channelIndex < vsdkOutputMgr.CameoMappingList.NumberOfChannels;
@@ -476,6 +476,12 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.AutomationLayer
 
                     return;
                 }
+            }
+
+            // Once Dispose has begun, it releases the output manager itself.
+            if (IsDisposedOrInitiated())
+            {
+                return;
             }
 
             if (!isCustomMonitorIndexValid)

@@ -187,7 +187,10 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Data
 
                 // Events are only enabled after the first load, so the watcher stays silent until
                 // InitFromFile has run once.
-                this.watcher.EnableRaisingEvents = true;
+                if (this.watcher != null)
+                {
+                    this.watcher.EnableRaisingEvents = true;
+                }
             }
         }
 
@@ -239,6 +242,11 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Data
             lock (configuredCameras)
             {
                 configuredCameras.Clear();
+            }
+
+            lock (ipAddress2ConnectionString)
+            {
+                ipAddress2ConnectionString.Clear();
             }
         }
 
@@ -372,6 +380,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Data
                             if (!string.IsNullOrEmpty(encoderConnStr))
                             {
                                 camera.SetConnectionString(encoderConnStr);
+                                camera.EncryptedConnectionString = iv + "\t" + encrypt;
                             }
                         }
 
@@ -389,8 +398,13 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Data
 
         private static string CreateLineFromCamera(CameoInfo cameo)
         {
-            // Only the four plain columns are written, so saved copies never contain the encrypted
-            // columns.
+            // A connection string that was decrypted is written back encrypted, as read, with only
+            // the address in the plain column, so saved copies never hold it in plain text.
+            if (cameo != null && !string.IsNullOrEmpty(cameo.EncryptedConnectionString))
+            {
+                return String.Format("{0}\t{1}\t{2}\t{3}\t{4}", cameo.LogicalNumber, cameo.CameraName, cameo.EncoderNameOrIpAddress, cameo.InputNumber, cameo.EncryptedConnectionString);
+            }
+
             return cameo != null ? String.Format("{0}\t{1}\t{2}\t{3}", cameo.LogicalNumber, cameo.CameraName, cameo.EncoderConnectionString, cameo.InputNumber) : null;
         }
 

@@ -137,7 +137,9 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Data
 				}
 
 				// ipCharCount now points at the first character that does not belong to the
-				// address. If the loop ends without a break, nothing is cut off.
+				// address. If the loop ends without a break, nothing is cut off. A letter there
+				// makes a digit-led text a host name, such as "1stserver".
+				isIpAddress = isIpAddress && !char.IsLetter(ch);
 				isIpAddressAndPortNo = true;
 				break;
 			}
@@ -209,7 +211,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Data
 		{
 			ipAddress = connectionString;
 
-			var delimiterPwPos = ipAddress.IndexOf(DelimiterPw, StringComparison.OrdinalIgnoreCase);
+			var delimiterPwPos = ipAddress.LastIndexOf(DelimiterPw, StringComparison.OrdinalIgnoreCase);
 			var delimiterProtocollPos = ipAddress.IndexOf(DelimiterProtocoll, StringComparison.OrdinalIgnoreCase);
 
 			if (delimiterPwPos > -1)
@@ -218,9 +220,10 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Data
 				// Remove password from connectionString
 				ipAddress = connectionString.Remove(0, delimiterPwPos + DelimiterPw.Length);
 
-				if (delimiterProtocollPos > -1)
+				// Without a protocol prefix the credentials start at the beginning of the string.
+				if (delimiterProtocollPos < delimiterPwPos)
 				{
-					var delimiterProtocollEndPos = delimiterProtocollPos + DelimiterProtocoll.Length;
+					var delimiterProtocollEndPos = delimiterProtocollPos > -1 ? delimiterProtocollPos + DelimiterProtocoll.Length : 0;
 					var delimiterProtocollLen = delimiterPwPos - delimiterProtocollEndPos;
 					var namePlusPassword = connectionString.Substring(delimiterProtocollEndPos, delimiterProtocollLen);
 

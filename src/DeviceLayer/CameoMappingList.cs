@@ -43,19 +43,23 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.DeviceLayer
         /// </summary>
         public void Dispose()
         {
-            try
+            // Under the lock WriteConfigToFile takes, so no write runs on a store being disposed.
+            lock (cameoMappingListLockObject)
             {
-                if (!Disposed)
+                try
                 {
-                    configuredCameras.Dispose();
-                    // Runs after the camera store is disposed, so cleanup must not write the
-                    // configuration file.
-                    Cleanup(null);
+                    if (!Disposed)
+                    {
+                        configuredCameras.Dispose();
+                        // Runs after the camera store is disposed, so cleanup must not write the
+                        // configuration file.
+                        Cleanup(null);
+                    }
                 }
-            }
-            finally
-            {
-                Disposed = true;
+                finally
+                {
+                    Disposed = true;
+                }
             }
         }
 

@@ -155,6 +155,10 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.DeviceLayer
             catch (Exception exception)
             {
                 Logger.InfoFormat("Failed to start asynchronous camera connection; IP address {0} {1}", ipAddress, exception);
+                lock(decodersToConnect)
+                {
+                    decodersToConnect.Remove(ipAddress);
+                }
                 return false;
             }
 
@@ -209,6 +213,15 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.DeviceLayer
             {
                 Logger.InfoFormat("Failed to start asynchronous camera connection; IP address {0}, channelIndex:{1}# {2}", encoderIpAddress, channelIndex,
                                   exception);
+                // The camera leaves the queue and is reported as not connected.
+                lock(camerasToConnect)
+                {
+                    camerasToConnect.Remove(cameo);
+                }
+                if (ConnectionStateChangedCamera != null)
+                {
+                    ConnectionStateChangedCamera(null, cameo, false);
+                }
             }
         }
 

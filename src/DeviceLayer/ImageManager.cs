@@ -43,6 +43,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.DeviceLayer
         public ImageManager()
             : base(Logger, "ImageManager")
         {
+            StartWorkerThread();
         }
 
         private readonly object cameraImagesLockObject = new object();
@@ -355,11 +356,11 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.DeviceLayer
                 connectionString = cameraImage.ConnectionString;
                 ipAddress = cameraImage.IpAddress;
                 inputNumber = cameraImage.InputNumber;
-                // An entry with incomplete data is disabled, so later jobs skip it. The current
-                // attempt still goes on with the values read here.
+                // An entry with incomplete data is disabled, so this and later jobs skip it.
                 if (string.IsNullOrEmpty(connectionString) || string.IsNullOrEmpty(ipAddress) || (inputNumber < 1))
                 {
                     cameraImage.SetDisabled();
+                    return;
                 }
             }
 
@@ -395,6 +396,10 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.DeviceLayer
             StartGetImage(ipAddress, inputNumber, out startGetImageSuccessful);
             if (!startGetImageSuccessful || IsSnapshotGettingTimedOutOrShutdown(startTime, hashKey, 0))
             {
+                if (startGetImageSuccessful)
+                {
+                    FinishGetImage();
+                }
                 Logger.DebugFormat("Cancel(3) getting image for {0} {1}", ipAddress, inputNumber);
                 return;
             }
@@ -407,6 +412,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.DeviceLayer
             {
                 if (IsSnapshotGettingTimedOutOrShutdown(startTime, hashKey, 20))
                 {
+                    FinishGetImage();
                     Logger.DebugFormat("Cancel(4) getting image for {0} {1}", ipAddress, inputNumber);
                     return;
                 }
@@ -414,8 +420,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.DeviceLayer
                 GetImage(out image);
             }
 
-            // FinishGetImage runs only on this success path; the early returns above leave it
-            // uncalled.
+            // FinishGetImage runs on this path and on each cancel after a started request.
             SetSnapshot(hashKey, image);
 
             FinishGetImage();

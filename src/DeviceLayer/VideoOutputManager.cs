@@ -119,8 +119,8 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.DeviceLayer
         }
 
         /// <summary>
-        /// Does nothing when the requested layout is already active or is not among the known
-        /// decoder layouts.
+        /// Does nothing when the output has no configuration, or the requested layout is already
+        /// active or is not among the known decoder layouts.
         /// </summary>
         internal void SetDisplayConfiguration(int layoutIndex)
         {
@@ -130,7 +130,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.DeviceLayer
                 DisplayConfiguration dc = this.videoOutput.GetDisplayConfiguration();
                 // Skipping an unchanged layout avoids resending a configuration the decoder
                 // already has.
-                if (dc.Layout.LayoutID != layoutIndex)
+                if (dc != null && dc.Layout.LayoutID != layoutIndex)
                 {
                     lock (this.decoderLayouts)
                     {
@@ -238,7 +238,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.DeviceLayer
             try
             {
                 int channelIndex = cameo.ChannelIndex;
-                Logger.InfoFormat("VSDK event: VideoOutputChannel.Disconnection channelIndex:{0}# URL:{1}", channelIndex, mediaSession.SourceURL);
+                Logger.InfoFormat("VSDK event: VideoOutputChannel.Disconnection channelIndex:{0}# URL:{1}", channelIndex, mediaSession != null ? mediaSession.SourceURL : null);
 
                 string ipAddress = string.Empty;
                 uint cameraNo = 0;

@@ -30,6 +30,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Model
       : base(CameoActionManager.Logger, "CameoActionManager")
     {
       this.controller = controller;
+      this.StartWorkerThread();
     }
 
     /// <summary>
@@ -252,9 +253,9 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Model
 
                   // Each step lists every other channel of the dropped block as a partner. For
                   // example, a start of 2 with 3 sequences gives channel 3 the partners {2, 4},
-                  // limited to existing channels.
+                  // limited to visible and existing channels.
                   for (uint i = (uint)channelStartIndex;
-                      i < channelStartIndex + sequenceStepCount && i < this.CameoActions.Count;
+                      i < channelStartIndex + sequenceStepCount && i < numberOfVisibleCameos && i < this.CameoActions.Count;
                       i++)
                   {
                     if (i != targetChannelIndex)
@@ -286,6 +287,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Model
                 int targetChannelIndex = channelStartIndex + cameraIndex;
 
                 if (targetChannelIndex < numberOfVisibleCameos
+                    && targetChannelIndex > -1
                     && targetChannelIndex < this.CameoActions.Count)
                 {
                   this.RemoveDependencies(targetChannelIndex);

@@ -24,19 +24,23 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Model
 
         public void Dispose()
         {
-            try
+            // Under the lock WriteConfigToFile takes, so no write runs on a store being disposed.
+            lock (this.cameoMappingListLockObject)
             {
-                // The configuration store is disposed before the channels are cleared; a second
-                // Dispose does neither.
-                if (!this.Disposed)
+                try
                 {
-                    this.configuredCameras.Dispose();
-                    this.Cleanup(null);
+                    // The configuration store is disposed before the channels are cleared; a second
+                    // Dispose does neither.
+                    if (!this.Disposed)
+                    {
+                        this.configuredCameras.Dispose();
+                        this.Cleanup(null);
+                    }
                 }
-            }
-            finally
-            {
-                this.Disposed = true;
+                finally
+                {
+                    this.Disposed = true;
+                }
             }
         }
 

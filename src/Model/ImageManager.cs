@@ -65,6 +65,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Model
 
         public ImageManager() : base(Logger, "ImageManager")
         {
+            this.StartWorkerThread();
         }
 
         #endregion
@@ -367,11 +368,11 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Model
                     ipAddressAndPortNo = cameraImage.IpAddressAndPortNo;
                     inputNumber = cameraImage.InputNumber;
 
-                    // Incomplete device data disables the entry for later jobs, but this run still
-                    // goes on with the values it copied.
+                    // Incomplete device data disables the entry, so this and later jobs skip it.
                     if (String.IsNullOrEmpty(connectionString) || String.IsNullOrEmpty(ipAddressAndPortNo) || inputNumber < 1)
                     {
                         cameraImage.SetDisabled();
+                        return;
                     }
                 }
 
@@ -410,10 +411,14 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Model
 
                 // start getting image
                 bool requestStarted = StartGetImage(ipAddressAndPortNo, inputNumber);
-                // FinishGetImage is not called when the request did not start or was cancelled at
-                // this point; it is only called once GetImage has been reached.
+                // FinishGetImage is called on each exit once the request has started.
                 if (!requestStarted || IsSnapshotGettingTimedOutOrShutdown(startTime, hashKey, 0))
                 {
+                    if (requestStarted)
+                    {
+                        FinishGetImage();
+                    }
+
                     Logger.DebugFormat("Cancel(3) getting image for {0} {1}", ipAddressAndPortNo, inputNumber);
                     return;
                 }
@@ -450,8 +455,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Model
 
         private bool IsSnapshotGettingTimedOutOrShutdown(DateTime startTime, String hashKey, int timeoutTime)
         {
-            // The lookup under the lock discards its result, so after 30 seconds this returns true
-            // with no change to the entry.
+            // After 30 seconds the entry is disabled, so it is not fetched again right away.
             if (Helper.IsTimedOut(startTime, 30))
             {
                 if (!String.IsNullOrEmpty(hashKey))
@@ -459,7 +463,10 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Model
                     lock (cameraImagesLockObject)
                     {
                         CameraImage cameraImage;
-                        cameraImages.TryGetValue(hashKey, out cameraImage);
+                        if (cameraImages.TryGetValue(hashKey, out cameraImage))
+                        {
+                            cameraImage.SetDisabled();
+                        }
                     }
                 }
                 return true;

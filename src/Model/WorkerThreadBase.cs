@@ -19,11 +19,6 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Model
         private Thread thread;
         private volatile bool threadMustStop;
 
-        /// <summary>
-        /// The thread starts inside the base constructor, so OnWork and ThreadWaitTime can run
-        /// before a derived constructor has finished; they must not rely on fields the derived
-        /// constructor sets.
-        /// </summary>
         protected WorkerThreadBase(ILog logger, string threadName)
         {
             this.logger = logger;
@@ -37,6 +32,14 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Model
 
             this.thread = new Thread(this.DoWork);
             this.thread.Name = this.threadName;
+        }
+
+        /// <summary>
+        /// Called last by the derived constructor, so OnWork and ThreadWaitTime only run once the
+        /// subclass is initialised.
+        /// </summary>
+        protected void StartWorkerThread()
+        {
             this.thread.Start();
         }
 

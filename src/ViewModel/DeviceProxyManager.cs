@@ -150,7 +150,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.ViewModel
             }
 
             // The address is queued before the connect call starts, so a result that comes back
-            // quickly still finds it pending. If starting fails, the entry stays queued.
+            // quickly still finds it pending. If starting fails, the entry leaves the queue.
             lock (this.decodersToConnect)
                 this.decodersToConnect.Add(cs.IpAddressAndPortNo);
 
@@ -165,6 +165,8 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.ViewModel
             catch (Exception ex)
             {
                 Logger.InfoFormat("Failed to start asynchronous decoder connection; IP address {0} {1}", cs.IpAddressAndPortNo, ex);
+                lock (this.decodersToConnect)
+                    this.decodersToConnect.Remove(cs.IpAddressAndPortNo);
                 return false;
             }
             return true;
@@ -216,9 +218,12 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.ViewModel
             }
             catch (Exception ex)
             {
-                // Unlike ConnectDecoderAsync, a failure to start is only logged. The camera stays
-                // in the pending list.
+                // The camera leaves the pending list and is reported as not connected.
                 Logger.InfoFormat("Failed to start asynchronous camera connection; IP address {0}, channelIndex:{1}# {2}", ipAddressAndPortNo, channelIndex, ex);
+                lock (this.camerasToConnect)
+                    this.camerasToConnect.Remove(cameo);
+                if (this.ConnectionStateChangedCamera != null)
+                    this.ConnectionStateChangedCamera(null, cameo, false);
             }
         }
 

@@ -229,7 +229,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.ViewModel
         // add camera configuration to cameoMappingList if not already added
         public void AddCameraConfigurationIfNew(CameraInfo.CameoInfo camera)
         {
-            if (IsDisposedOrInitiated())
+            if (IsDisposedOrInitiated() || vsdkOutputMgr == null)
             {
                 return;
             }
@@ -311,7 +311,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.ViewModel
         internal bool DisconnectAllChannels()
         {
             var anyChannelDisconnected = false;
-            if (!IsDisposedOrInitiated())
+            if (!IsDisposedOrInitiated() && vsdkOutputMgr != null)
             {
                 for (var channelIndex = 0;
                     channelIndex < vsdkOutputMgr.CameoMappingList.NumberOfChannels;
@@ -1039,7 +1039,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.ViewModel
 
         internal void WriteConfigToFile()
         {
-            if (IsDisposedOrInitiated() || cameoActionMgr == null)
+            if (IsDisposedOrInitiated() || cameoActionMgr == null || vsdkOutputMgr == null)
             {
                 return;
             }

@@ -160,7 +160,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.ViewModel
 
                 // If the decoder already shows the requested layout, nothing is sent. A layoutId
                 // not in the list is ignored silently.
-                if (displayConfiguration.Layout.LayoutID != layoutId)
+                if (displayConfiguration != null && displayConfiguration.Layout.LayoutID != layoutId)
                 {
                     lock (decoderLayouts)
                     {
@@ -284,7 +284,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.ViewModel
             {
                 int channelIndex = cameo.ChannelIndex;
 
-                Logger.InfoFormat("VSDK event: VideoOutputChannel.Disconnection channelIndex:{0}# URL:{1}", channelIndex, mediaSession.SourceURL);
+                Logger.InfoFormat("VSDK event: VideoOutputChannel.Disconnection channelIndex:{0}# URL:{1}", channelIndex, mediaSession != null ? mediaSession.SourceURL : null);
 
                 string ipAddressAndPortNo = string.Empty;
                 uint cameraNo = 0;

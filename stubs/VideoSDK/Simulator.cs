@@ -180,7 +180,7 @@ namespace Ixdalin.VideoSDK
 
         /// <summary>
         /// The same reduction the program applies to a connection string: everything up to the
-        /// first '@' goes, or else everything up to "://".
+        /// last '@' goes, or else everything up to "://".
         /// </summary>
         internal static string ReduceConnectionString(string connectionString)
         {
@@ -189,7 +189,7 @@ namespace Ixdalin.VideoSDK
                 return string.Empty;
             }
 
-            int indexAt = connectionString.IndexOf("@", StringComparison.Ordinal);
+            int indexAt = connectionString.LastIndexOf("@", StringComparison.Ordinal);
             if (indexAt > -1)
             {
                 return connectionString.Substring(indexAt + 1);

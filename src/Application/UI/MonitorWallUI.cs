@@ -1142,6 +1142,12 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Application.UI
                             toolTip = null;
                         }
 
+                        if (contextMenuStrip != null)
+                        {
+                            contextMenuStrip.Dispose();
+                            contextMenuStrip = null;
+                        }
+
                         // Clearing the delegates makes later calls from other threads return at
                         // the null check instead of marshalling to a form that is gone.
                         delegateHandleConnectionStateChange = null;

@@ -20,6 +20,12 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Data.CameraInfo
 
         internal string EncoderNameOrIpAddress { get; private set; }
 
+        /// <summary>
+        /// The IV and encrypted connection string columns of the camera file, tab-separated, when
+        /// the connection string was decrypted from them.
+        /// </summary>
+        internal string EncryptedConnectionString { get; set; }
+
         internal string CameraName { get; set; }
 
         private string UserName { get; set; }
@@ -118,6 +124,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Data.CameraInfo
         {
             EncoderConnectionString = string.Empty;
             EncoderNameOrIpAddress = string.Empty;
+            EncryptedConnectionString = string.Empty;
             UserName = string.Empty;
             Password = string.Empty;
             CameraName = string.Empty;
@@ -156,6 +163,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Data.CameraInfo
             {
                 EncoderConnectionString = cameo.EncoderConnectionString;
                 EncoderNameOrIpAddress = cameo.EncoderNameOrIpAddress;
+                EncryptedConnectionString = cameo.EncryptedConnectionString;
                 UserName = cameo.UserName;
                 Password = cameo.Password;
                 CameraName = cameo.CameraName;

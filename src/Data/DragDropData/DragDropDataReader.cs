@@ -330,8 +330,9 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Data.DragDropData
 
                                                     ss.DwellTime = iDwellTime;
                                                     // Every sequence gets exactly one step per accepted
-                                                    // step, so all sequences keep the same length.
-                                                    SequenceList[iActIdx - 1].SequenceSteps.Add(ss);
+                                                    // step, so all sequences keep the same length. This
+                                                    // Sequence element's sequences are the last ones added.
+                                                    SequenceList[SequenceList.Count - iActionCount + iActIdx - 1].SequenceSteps.Add(ss);
                                                 }
                                             }
                                         }

@@ -5,8 +5,8 @@ using log4net;
 namespace Ixdalin.Vms.Client.MonitorWallControl.AutomationLayer
 {
     /// <summary>
-    /// The worker thread starts in the constructor and calls OnWork once per wait period until a
-    /// stop is requested or the object is disposed.
+    /// The worker thread is created in the constructor, started by the derived constructor and
+    /// calls OnWork once per wait period until a stop is requested or the object is disposed.
     /// </summary>
     internal abstract class WorkerThreadBase : IDisposable
     {
@@ -35,9 +35,15 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.AutomationLayer
                 this.threadName = "ThreadName";
             }
 
-            // The thread is started before any derived constructor body has run, so OnWork and
-            // ThreadWaitTime can be called while the subclass is still initialising.
             thread = new Thread(DoWork);
+        }
+
+        /// <summary>
+        /// Called last by the derived constructor, so OnWork and ThreadWaitTime only run once the
+        /// subclass is initialised.
+        /// </summary>
+        protected void StartWorkerThread()
+        {
             thread.Start();
         }
 
