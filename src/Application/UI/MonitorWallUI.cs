@@ -166,8 +166,8 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Application.UI
             // axCameo1
             // 
             resources.ApplyResources(axCameo1, "axCameo1");
-            ((Control)axCameo1).Name = "axCameo1";
-            ((AxHost)axCameo1).OcxState = (AxHost.State)resources.GetObject("axCameo1.OcxState");
+            axCameo1.Name = "axCameo1";
+            axCameo1.OcxState = (AxHost.State)resources.GetObject("axCameo1.OcxState");
             // 
             // labelInstanceNumber
             // 
