@@ -45,8 +45,8 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Application.UI
         private readonly object updateMonitorWallUiLockObject = new object();
         private bool layoutInitialized;
         private ContextMenuStrip contextMenuStrip;
-        private ToolStripMenuItem toolStripMenuItem1;
-        private ToolStripMenuItem toolStripMenuItem2;
+        private ToolStripMenuItem menuItemClearCell;
+        private ToolStripMenuItem menuItemClearAll;
         private ToolTip toolTip;
         private int currentGridIndex = -1;
         private bool disposeInitiated;
@@ -222,12 +222,12 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Application.UI
             BackColor = Color.FromArgb(120, 120, 120);
 
             contextMenuStrip = new ContextMenuStrip();
-            toolStripMenuItem1 = new ToolStripMenuItem { Text = Resources.Resources.ContextMenuClear };
-            contextMenuStrip.Items.Add(toolStripMenuItem1);
-            toolStripMenuItem1.Click += OnClickClearCell;
-            toolStripMenuItem2 = new ToolStripMenuItem { Text = Resources.Resources.ContextMenuClearAll };
-            contextMenuStrip.Items.Add(toolStripMenuItem2);
-            toolStripMenuItem2.Click += OnClickClearAll;
+            menuItemClearCell = new ToolStripMenuItem { Text = Resources.Resources.ContextMenuClear };
+            contextMenuStrip.Items.Add(menuItemClearCell);
+            menuItemClearCell.Click += OnClickClearCell;
+            menuItemClearAll = new ToolStripMenuItem { Text = Resources.Resources.ContextMenuClearAll };
+            contextMenuStrip.Items.Add(menuItemClearAll);
+            menuItemClearAll.Click += OnClickClearAll;
 
             // Stays disabled until HandleConnectionStateChange finds the decoder connected.
             cbLayout.Enabled = false;
