@@ -219,7 +219,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Application.UI
             labelStatus.Text = Resources.Resources.MainWindowStatus;
             axCameo1.Text = string.Empty;
             Text = Resources.Resources.MainWindowTitle;
-            BackColor = Color.FromArgb(120, 120, 120);
+            BackColor = Color.FromArgb(MonitorWallConstants.ColorBackgroundRed, MonitorWallConstants.ColorBackgroundGreen, MonitorWallConstants.ColorBackgroundBlue);
 
             contextMenuStrip = new ContextMenuStrip();
             menuItemClearCell = new ToolStripMenuItem { Text = Resources.Resources.ContextMenuClear };
@@ -232,8 +232,8 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Application.UI
             // Stays disabled until HandleConnectionStateChange finds the decoder connected.
             cbLayout.Enabled = false;
 
-            brushDialogBackground = new SolidBrush(Color.FromArgb(120, 120, 120));
-            brushCameoOnEncoderDisconnected = new SolidBrush(Color.FromArgb(48, 48, 48));
+            brushDialogBackground = new SolidBrush(Color.FromArgb(MonitorWallConstants.ColorBackgroundRed, MonitorWallConstants.ColorBackgroundGreen, MonitorWallConstants.ColorBackgroundBlue));
+            brushCameoOnEncoderDisconnected = new SolidBrush(Color.FromArgb(MonitorWallConstants.ColorEncoderDisconnectedRed, MonitorWallConstants.ColorEncoderDisconnectedGreen, MonitorWallConstants.ColorEncoderDisconnectedBlue));
 
             cameoDisplay = new MonitorWallCameoDisplay();
 
@@ -283,12 +283,12 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Application.UI
                 }
 
                 // Combobox
-                lableSelectLayout.Left = 4;
-                lableSelectLayout.Top = 9;
-                cbLayout.Left = 78;
-                cbLayout.Top = 6;
-                line1.Left = 0;
-                line1.Top = 32;
+                lableSelectLayout.Left = MonitorWallConstants.LableSelectLayoutLeft;
+                lableSelectLayout.Top = MonitorWallConstants.LableSelectLayoutTop;
+                cbLayout.Left = MonitorWallConstants.CbLayoutLeft;
+                cbLayout.Top = MonitorWallConstants.CbLayoutTop;
+                line1.Left = MonitorWallConstants.Line1Left;
+                line1.Top = MonitorWallConstants.Line1Top;
 
                 // Calculate layout arrangement (in 4:3  format with e.g. 2 pixel border for each cell)
                 int tableWidth = 1;
@@ -1075,7 +1075,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Application.UI
             {
                 e.Cancel = true;
                 disposeInitiated = true;
-                timerClose.Interval = 100;
+                timerClose.Interval = MonitorWallConstants.ShutdownDelay;
                 timerClose.Tick += OnTimerTick;
                 timerClose.Start();
             }
