@@ -331,8 +331,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Application.UI
                     return;
                 }
 
-                Rectangle bounds = new Rectangle(new Point(offsetX + 4, offsetY + 32 + 5), new Size(tableWidth, tableHeight));
-                tableLayout.Bounds = bounds;
+                tableLayout.Bounds = new Rectangle(new Point(offsetX + 4, offsetY + 32 + 5), new Size(tableWidth, tableHeight));
 
                 //----------------------------------------------------------
                 tableLayout.ColumnStyles.Clear();
@@ -661,8 +660,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Application.UI
                     if (bigCameoRedrawRequired)
                     {
                         // Big Camoe may contain several updated cells...
-                        Rectangle bigCameoRect = layoutMapper.GetBigCameoRect();
-                        tableLayout.Invalidate(bigCameoRect, false);
+                        tableLayout.Invalidate(layoutMapper.GetBigCameoRect(), false);
                     }
                 }
             }
@@ -805,8 +803,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Application.UI
             {
                 // The snapshot is taken on the UI thread, since axCameo1 is a UI control; the
                 // calling thread waits for the result.
-                image = (Image)Invoke(delegateGetSnapshot);
-                return image;
+                return (Image)Invoke(delegateGetSnapshot);
             }
 
             try
