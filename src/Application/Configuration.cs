@@ -112,9 +112,9 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Application
                     }
                     this.VideoMonitorNumber = intArg.Value;
                     // Zero, negative or missing values all become monitor 1.
-                    if (this.VideoMonitorNumber < 1)
+                    if (this.VideoMonitorNumber < MonitorWallConstants.VideoMonitorNumberMinValue)
                     {
-                        this.VideoMonitorNumber = 1;
+                        this.VideoMonitorNumber = MonitorWallConstants.VideoMonitorNumberMinValue;
                     }
 
                     // showThumbnails: off unless either name is given (alone, or as true).
