@@ -300,11 +300,11 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.AutomationLayer
                 lastConnectionCheckTime = timeNow;
             }
 
-            List<int> channelIdList1 = null;
-            List<int> channelIdList2 = null;
+            List<int> channelIdsToRefreshUi = null;
+            List<int> channelIdsToDisconnect = null;
             List<CameraToConnect> cameraToConnectList = null;
-            List<int> channelIdList3 = null;
-            List<int> channelIdList4 = null;
+            List<int> channelIdsToSetStateToFailure = null;
+            List<int> channelIdsToSetStateToDisconnected = null;
 
             // The lists are only gathered under the lock. The controller calls below run after the
             // lock is released, so a callback such as OnActionDone, which takes the same lock, can
@@ -316,31 +316,31 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.AutomationLayer
 
                     var timeNowUniversal = CameoActionSequenceStep.GetTimeNow();
 
-                    List<int> channelIdList5;
-                    GetChannelsToHandleNow(timeNowUniversal, out channelIdList5);
+                    List<int> channelIdsToHandle;
+                    GetChannelsToHandleNow(timeNowUniversal, out channelIdsToHandle);
 
-                    GetActionsToDoNow(timeNowUniversal, channelIdList5, out channelIdList1, out channelIdList2, out cameraToConnectList, out channelIdList3, out channelIdList4);
+                    GetActionsToDoNow(timeNowUniversal, channelIdsToHandle, out channelIdsToRefreshUi, out channelIdsToDisconnect, out cameraToConnectList, out channelIdsToSetStateToFailure, out channelIdsToSetStateToDisconnected);
                 }
 
-                if (channelIdList1 != null)
+                if (channelIdsToRefreshUi != null)
                 {
                     // Channels queued by OnActionDone since the last tick are merged into this
                     // tick's UI refresh. The shared list is cleared under the same lock, so each
                     // queued entry is used once.
-                    channelIdList1.AddRange(channelIdListToRefreshUi); // add externally eg. by OnActionDone
+                    channelIdsToRefreshUi.AddRange(channelIdListToRefreshUi); // add externally eg. by OnActionDone
                 }
                 channelIdListToRefreshUi.Clear();
             }
 
             // Disconnects are issued before connects, then failure and disconnected states are
             // set, and the UI refresh comes last so it shows the states set just before it.
-            if (channelIdList2 != null)
+            if (channelIdsToDisconnect != null)
             {
-                foreach (var channelIndex in channelIdList2)
+                foreach (var channelIndex in channelIdsToDisconnect)
                 {
                     controller.DoDisconnectChannel(channelIndex);
                 }
-                channelIdList2.Clear();
+                channelIdsToDisconnect.Clear();
             }
 
             if (cameraToConnectList != null)
@@ -352,28 +352,28 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.AutomationLayer
                 cameraToConnectList.Clear();
             }
 
-            if (channelIdList3 != null)
+            if (channelIdsToSetStateToFailure != null)
             {
-                foreach (var channelIndex in channelIdList3)
+                foreach (var channelIndex in channelIdsToSetStateToFailure)
                 {
                     controller.SetStateToFailure(channelIndex);
                 }
-                channelIdList3.Clear();
+                channelIdsToSetStateToFailure.Clear();
             }
 
-            if (channelIdList4 != null)
+            if (channelIdsToSetStateToDisconnected != null)
             {
-                foreach (var channelIndex in channelIdList4)
+                foreach (var channelIndex in channelIdsToSetStateToDisconnected)
                 {
                     controller.SetStateToDisconnected(channelIndex);
                 }
-                channelIdList4.Clear();
+                channelIdsToSetStateToDisconnected.Clear();
             }
 
-            if (channelIdList1 != null)
+            if (channelIdsToRefreshUi != null)
             {
-                controller.DoUpdateCameos(channelIdList1);
-                channelIdList1.Clear();
+                controller.DoUpdateCameos(channelIdsToRefreshUi);
+                channelIdsToRefreshUi.Clear();
             }
             if (Logger.IsDebugEnabled) Logger.Debug("SEQUENCE: DoWork loop finished");
         }
