@@ -194,19 +194,19 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.AutomationLayer
                 return;
             }
 
-            Layout l = new Layout(
+            Layout newLayout = new Layout(
                 layout.Description,
                 (uint)layout.LayoutID,
                 (uint)vsdkOutputMgr.CameoMappingList.NumberOfChannels);
-            if (l.SupportedLayout)
+            if (newLayout.SupportedLayout)
             {
                 Logger.InfoFormat(
                     "Layout: Description:'{0}' CameoCount:'{1}' LayoutID:'0x{2:X}' NumThumbs:'{3}' ADDED",
-                    l.LayoutName,
-                    l.NumberOfCameos,
-                    l.LayoutIndex,
-                    l.NumThumbsDefined);
-                frontEnd.AddLayoutToCb(l);
+                    newLayout.LayoutName,
+                    newLayout.NumberOfCameos,
+                    newLayout.LayoutIndex,
+                    newLayout.NumThumbsDefined);
+                frontEnd.AddLayoutToCb(newLayout);
             }
         }
 
@@ -738,8 +738,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.AutomationLayer
                     channelsToUpdate.Set(channelIdsToUpdate);
                     // Copy-and-clear hands each pending channel to the UI exactly once; set
                     // entries made after this call wait for the next update.
-                    List<int> list = channelsToUpdate.GetCopyAndClear();
-                    frontEnd.UpdateCameos(list);
+                    frontEnd.UpdateCameos(channelsToUpdate.GetCopyAndClear());
                 }
                 if (imageMgr != null && !IsDisposedOrInitiated())
                 {
@@ -852,19 +851,19 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.AutomationLayer
             int channelIndex,
             CameraInfo.CameraToConnect cameo)
         {
-            bool isSequence = false;
+            bool cameoHasChanged = false;
             if (IsDecoderConnected())
             {
-                isSequence = vsdkOutputMgr.CameoMappingList.SetStateConnecting(
+                cameoHasChanged = vsdkOutputMgr.CameoMappingList.SetStateConnecting(
                     channelIndex,
                     cameo);
 
-                if (isSequence)
+                if (cameoHasChanged)
                 {
                     channelsToUpdate.Set(channelIndex);
                 }
             }
-            return isSequence;
+            return cameoHasChanged;
         }
 
         public void SetSequence(int channelIndex, bool isSequence)
@@ -910,22 +909,22 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.AutomationLayer
             {
                 if (imageMgr != null)
                 {
-                    string hashId;
+                    string connectionString;
+                    string hashKey;
                     string ipAddress;
-                    string cameraName;
                     uint inputNumber;
 
                     vsdkOutputMgr.CameoMappingList.GetCameoHashKeyAndConnectionInfo(
                         channelIndex,
-                        out hashId,
+                        out connectionString,
+                        out hashKey,
                         out ipAddress,
-                        out cameraName,
                         out inputNumber);
 
                     return imageMgr.GetSnapshot(
-                        hashId,
+                        connectionString,
+                        hashKey,
                         ipAddress,
-                        cameraName,
                         inputNumber,
                         state,
                         out overlayImage,
