@@ -203,7 +203,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.DeviceLayer
                         // the returned list.
                         foreach (string ipAddress in connectedEncodersIpAddresses)
                         {
-                            bool needToConnect = false;
+                            bool isConnected = false;
                             DeviceProxyWithDateTime deviceProxyWithDateTime;
                             if (deviceProxyCache.TryGetValue(ipAddress, out deviceProxyWithDateTime))
                             {
@@ -214,11 +214,11 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.DeviceLayer
                                 else if (deviceProxyWithDateTime.IsDeviceConnected())
                                 {
                                     deviceProxyWithDateTime.SetNeeded(true); // do not remove!!!!
-                                    needToConnect = true;
+                                    isConnected = true;
                                 }
                             }
 
-                            if (!needToConnect)
+                            if (!isConnected)
                             {
                                 ipAddressesToConnect.Add(ipAddress);
                             }

@@ -331,9 +331,9 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.DeviceLayer
             bool isDecoder = false;
             lock(decodersToConnect)
             {
-                foreach (string s in decodersToConnect)
+                foreach (string decoderIpAddress in decodersToConnect)
                 {
-                    if (s == ipAddress)
+                    if (decoderIpAddress == ipAddress)
                     {
                         isDecoder = true;
                         break;
@@ -357,11 +357,11 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.DeviceLayer
             CameraInfo.CameraToConnect cameo = null;
             lock(camerasToConnect)
             {
-                foreach (CameraInfo.CameraToConnect c in camerasToConnect)
+                foreach (CameraInfo.CameraToConnect camera in camerasToConnect)
                 {
-                    if (c.EncoderNameOrIpAddress == ipAddress)
+                    if (camera.EncoderNameOrIpAddress == ipAddress)
                     {
-                        cameo = c;
+                        cameo = camera;
                         break;
                     }
                 }

@@ -288,20 +288,20 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.DeviceLayer
         /// </summary>
         private string GetAndRemoveFirstJobQueueEntry()
         {
-            string hasKey = string.Empty;
+            string hashKey = string.Empty;
             if (jobList.Count > 0)
             {
                 lock (jobListLockObject)
                 {
                     if (jobList.Count > 0)
                     {
-                        hasKey = jobList[0];
+                        hashKey = jobList[0];
                         jobList.RemoveAt(0);
                     }
                 }
             }
 
-            return hasKey;
+            return hashKey;
         }
 
         /// <summary>

@@ -127,10 +127,10 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.DeviceLayer
             if (this.videoOutput != null)
             {
                 Logger.Info("VSDK: send 'GetDisplayConfiguration'");
-                DisplayConfiguration dc = this.videoOutput.GetDisplayConfiguration();
+                DisplayConfiguration displayConfiguration = this.videoOutput.GetDisplayConfiguration();
                 // Skipping an unchanged layout avoids resending a configuration the decoder
                 // already has.
-                if (dc != null && dc.Layout.LayoutID != layoutIndex)
+                if (displayConfiguration != null && displayConfiguration.Layout.LayoutID != layoutIndex)
                 {
                     lock (this.decoderLayouts)
                     {
@@ -140,12 +140,12 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.DeviceLayer
                             {
                                 // Only the layout is replaced; the rest of the configuration
                                 // fetched above is sent back unchanged.
-                                dc.Layout = item;
+                                displayConfiguration.Layout = item;
                                 Logger.InfoFormat(
                                     "VSDK: send 'SetDisplayConfiguration'; description:'{0}'; cameo count:'{1}'", 
-                                    dc.Layout.Description, dc.Layout.CameoCount);
+                                    displayConfiguration.Layout.Description, displayConfiguration.Layout.CameoCount);
 
-                                this.videoOutput.SetDisplayConfiguration(dc);
+                                this.videoOutput.SetDisplayConfiguration(displayConfiguration);
                                 break;
                             }
                         }
@@ -295,7 +295,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.DeviceLayer
         /// </summary>
         internal bool Disconnect(int channelIndex)
         {
-            var shallDiscoreyChannelFurther = false;
+            var disconnectSent = false;
             try
             {
                 //all channel indexes are incremented because index=0 is reserved for decoder main process
@@ -315,7 +315,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.DeviceLayer
                         {
                             Logger.InfoFormat("VSDK: send 'Disconnect' channelIndex:{0}#", channelIndex);
                             this.videoOutput.Channels[index].Disconnect();
-                            shallDiscoreyChannelFurther = true;
+                            disconnectSent = true;
                         }
                     }
                 }
@@ -325,7 +325,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.DeviceLayer
                 Logger.WarnFormat("Exception while trying to disconnect channel: {0}", exc);
             }
 
-            return shallDiscoreyChannelFurther;
+            return disconnectSent;
         }
 
         /// <summary>
