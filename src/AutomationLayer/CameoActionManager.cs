@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Ixdalin.Vms.Client.MonitorWallControl.Application;
 using Ixdalin.Vms.Client.MonitorWallControl.Data.CameraInfo;
 using Ixdalin.Vms.Client.MonitorWallControl.Data.DragDropData;
 using log4net;
@@ -264,7 +265,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.AutomationLayer
 
         protected override int ThreadWaitTime()
         {
-            return 50;
+            return MonitorWallConstants.WaitTimeBetweenWorkerThreadCycles;
         }
 
         protected override void OnWork()
@@ -275,7 +276,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.AutomationLayer
             // 0-249 gives 0, 250-499 gives 1, 500-749 gives 2 and 750-999 gives 3. The worker
             // wakes every 50 ms, but the body runs only once per slot change, so it runs about
             // four times a second.
-            var currentIndex = nowMillisecond / 250;
+            var currentIndex = nowMillisecond / MonitorWallConstants.TimeBetweenCameoActions;
             // A wake-up whose slot equals the last processed one is skipped. Two runs a whole
             // second apart land in the same slot and the second one is skipped too, so a stalled
             // thread can lose a tick.
@@ -292,7 +293,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.AutomationLayer
             // Decoder and encoder links are checked at most once per 30 seconds. Because
             // lastConnectionCheckTime starts at DateTime.MinValue, the first processed tick always
             // runs the check.
-            if (timeNow > (lastConnectionCheckTime + TimeSpan.FromSeconds(30)))
+            if (timeNow > (lastConnectionCheckTime + TimeSpan.FromSeconds(MonitorWallConstants.TimeBetweenConnectionChecks)))
             {
                 controller.CheckConnectionToDecoder();
                 controller.CheckConnectionToEncoders();

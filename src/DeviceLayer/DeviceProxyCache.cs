@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Ixdalin.VideoSDK.Device;
+using Ixdalin.Vms.Client.MonitorWallControl.Application;
 using log4net;
 
 namespace Ixdalin.Vms.Client.MonitorWallControl.DeviceLayer
@@ -237,7 +238,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.DeviceLayer
                                 deviceProxyWithDateTime.SetNeeded(false);
                             }
 
-                            if (deviceProxyWithDateTime.IsToOld(60))
+                            if (deviceProxyWithDateTime.IsToOld(MonitorWallConstants.UnneededDevicesKeepInCache))
                             {
                                 ipAddressesToRemove.Add(ipAddress);
                             }

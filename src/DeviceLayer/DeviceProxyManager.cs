@@ -150,7 +150,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.DeviceLayer
             try
             {
                 // The actual code uses the alias from the connection string
-                deviceConnector.ConnectAsync(connectionString, "GCA.VIP.DeviceProxy");
+                deviceConnector.ConnectAsync(connectionString, MonitorWallConstants.DeviceProxyProgId);
             }
             catch (Exception exception)
             {
@@ -207,7 +207,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.DeviceLayer
             try
             {
                 // The actual code uses the alias from the connection string
-                deviceConnector.ConnectAsync(connectionString, "GCA.VIP.DeviceProxy");
+                deviceConnector.ConnectAsync(connectionString, MonitorWallConstants.DeviceProxyProgId);
             }
             catch (Exception exception)
             {
@@ -397,7 +397,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.DeviceLayer
                     try
                     {
                         // The actual code uses the alias from the connection string
-                        deviceConnector.ConnectAsync(connectionString, "GCA.VIP.DeviceProxy");                        
+                        deviceConnector.ConnectAsync(connectionString, MonitorWallConstants.DeviceProxyProgId);                        
                     }
                     catch (Exception exception)
                     {

@@ -309,7 +309,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.DeviceLayer
         /// </summary>
         protected override int ThreadWaitTime()
         {
-            return (jobList.Count > 0) ? 1 : 500;
+            return (jobList.Count > 0) ? 1 : Application.MonitorWallConstants.WaitTimeBetweenWorkerThreadCyclesImageManager;
         }
 
         protected override void OnWork()
@@ -440,7 +440,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.DeviceLayer
         /// </summary>
         private bool IsSnapshotGettingTimedOutOrShutdown(DateTime startTime, string hashKey, int timeoutTime)
         {
-            if (Helper.IsTimedOut(startTime, 30))
+            if (Helper.IsTimedOut(startTime, Application.MonitorWallConstants.SnapshotGettingTimeout))
             {
                 if (!string.IsNullOrEmpty(hashKey))
                 {
