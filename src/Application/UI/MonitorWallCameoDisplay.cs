@@ -54,12 +54,12 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Application.UI
             brushCameoConnected = null;
             brushCameoDisconnected = null;
             brushCameoDisconnectedOnFailure = null;
-            brushCameoTitle = new SolidBrush(Color.FromArgb(136, 164, 206));
+            brushCameoTitle = new SolidBrush(Color.FromArgb(MonitorWallConstants.ColorCameoTitleRed, MonitorWallConstants.ColorCameoTitleGreen, MonitorWallConstants.ColorCameoTitleBlue));
             brushLogicalNoBackground = new SolidBrush(Color.FromArgb(50, Color.Gray));
             brushBlack = new SolidBrush(Color.Black);
 
-            penCameoBorder1 = new Pen(Color.FromArgb(172, 172, 172), 1);
-            penCameoBorder2 = new Pen(Color.FromArgb(72, 72, 72), 1);
+            penCameoBorder1 = new Pen(Color.FromArgb(MonitorWallConstants.Color1CameoBorderRed, MonitorWallConstants.Color1CameoBorderGreen, MonitorWallConstants.Color1CameoBorderBlue), 1);
+            penCameoBorder2 = new Pen(Color.FromArgb(MonitorWallConstants.Color2CameoBorderRed, MonitorWallConstants.Color2CameoBorderGreen, MonitorWallConstants.Color2CameoBorderBlue), 1);
 
             brushTextTitle = new SolidBrush(Color.Black);
             strFormatTitle = new StringFormat(StringFormatFlags.NoWrap) { Alignment = StringAlignment.Near, LineAlignment = StringAlignment.Center };
@@ -236,15 +236,18 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Application.UI
                 // tile is light and the bottom dark.
                 brushCameoConnected = new LinearGradientBrush(new Point(gradientDimension.X / 2, 0),
                                                               new Point(gradientDimension.X / 2, gradientDimension.Y),
-                                                              Color.FromArgb(158, 184, 233), Color.FromArgb(3, 29, 60));
+                                                              Color.FromArgb(MonitorWallConstants.ColorCameoConnected1Red, MonitorWallConstants.ColorCameoConnected1Green, MonitorWallConstants.ColorCameoConnected1Blue),
+                                                              Color.FromArgb(MonitorWallConstants.ColorCameoConnected2Red, MonitorWallConstants.ColorCameoConnected2Green, MonitorWallConstants.ColorCameoConnected2Blue));
 
                 brushCameoDisconnected = new LinearGradientBrush(new Point(gradientDimension.X / 2, 0),
                                                                  new Point(gradientDimension.X / 2, gradientDimension.Y),
-                                                                 Color.FromArgb(153, 156, 162), Color.FromArgb(89, 92, 98));
+                                                                 Color.FromArgb(MonitorWallConstants.ColorCameoDisconnected1Red, MonitorWallConstants.ColorCameoDisconnected1Green, MonitorWallConstants.ColorCameoDisconnected1Blue),
+                                                                 Color.FromArgb(MonitorWallConstants.ColorCameoDisconnected2Red, MonitorWallConstants.ColorCameoDisconnected2Green, MonitorWallConstants.ColorCameoDisconnected2Blue));
 
                 brushCameoDisconnectedOnFailure = new LinearGradientBrush(new Point(gradientDimension.X / 2, 0),
                                                                           new Point(gradientDimension.X / 2, gradientDimension.Y),
-                                                                          Color.FromArgb(215, 215, 215), Color.FromArgb(5, 5, 5));
+                                                                          Color.FromArgb(MonitorWallConstants.ColorCameoDisconnectedOnFailure1Red, MonitorWallConstants.ColorCameoDisconnectedOnFailure1Green, MonitorWallConstants.ColorCameoDisconnectedOnFailure1Blue),
+                                                                          Color.FromArgb(MonitorWallConstants.ColorCameoDisconnectedOnFailure2Red, MonitorWallConstants.ColorCameoDisconnectedOnFailure2Green, MonitorWallConstants.ColorCameoDisconnectedOnFailure2Blue));
             }
         }
         #endregion
@@ -324,10 +327,10 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Application.UI
         /// </summary>
         private static void DrawCameoContent(Graphics graphics, Rectangle rectCameo, Brush brush, Image image, bool stretchImage, bool centerImage)
         {
-            var rect = new Rectangle(rectCameo.X + 1,
-                                     rectCameo.Y + 16,
-                                     rectCameo.Width - 1 - 1,
-                                     rectCameo.Height - 16 - 1);
+            var rect = new Rectangle(rectCameo.X + MonitorWallConstants.CellBorder,
+                                     rectCameo.Y + MonitorWallConstants.CellTopBorder,
+                                     rectCameo.Width - MonitorWallConstants.CellBorder - MonitorWallConstants.CellBorder,
+                                     rectCameo.Height - MonitorWallConstants.CellTopBorder - MonitorWallConstants.CellBorder);
 
             if (brush != null)
             {
@@ -452,15 +455,15 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Application.UI
         {
             if (!String.IsNullOrEmpty(outputText))
             {
-                var rectCameoContent = new Rectangle(rectCameo.X + 1,
-                                         rectCameo.Y + 16,
-                                         rectCameo.Width - 1 - 1,
-                                         rectCameo.Height - 16 - 1);
+                var rectCameoContent = new Rectangle(rectCameo.X + MonitorWallConstants.CellBorder,
+                                         rectCameo.Y + MonitorWallConstants.CellTopBorder,
+                                         rectCameo.Width - MonitorWallConstants.CellBorder - MonitorWallConstants.CellBorder,
+                                         rectCameo.Height - MonitorWallConstants.CellTopBorder - MonitorWallConstants.CellBorder);
 
                 var rect = new Rectangle(rectCameoContent.X + 1,
-                                         rectCameoContent.Y + (int)(rectCameoContent.Height * 0.6),
+                                         rectCameoContent.Y + (int)(rectCameoContent.Height * MonitorWallConstants.LogicalNumberYPosPercentages),
                                          rectCameoContent.Width - 2,
-                                         (int)(rectCameoContent.Height * 0.3));
+                                         (int)(rectCameoContent.Height * MonitorWallConstants.LogicalNumberHeightPercentages));
 
                 var pointCenter = new PointF(rect.X + rect.Width / 2,
                                              rect.Y + rect.Height / 2);
