@@ -143,8 +143,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.AutomationLayer
                         ClearChannel(channelIndex);
                     }
 
-                    var disconnectAction = new CameoActionDisconnect();
-                    CameoActions[channelIndex].Add(disconnectAction);
+                    CameoActions[channelIndex].Add(new CameoActionDisconnect());
                 }
             }
         }
@@ -271,12 +270,11 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.AutomationLayer
         protected override void OnWork()
         {
             var timeNow = DateTime.UtcNow;
-            var nowMillisecond = timeNow.Millisecond;
             // Integer division maps the current millisecond to one of four quarter-second slots:
             // 0-249 gives 0, 250-499 gives 1, 500-749 gives 2 and 750-999 gives 3. The worker
             // wakes every 50 ms, but the body runs only once per slot change, so it runs about
             // four times a second.
-            var currentIndex = nowMillisecond / MonitorWallConstants.TimeBetweenCameoActions;
+            var currentIndex = timeNow.Millisecond / MonitorWallConstants.TimeBetweenCameoActions;
             // A wake-up whose slot equals the last processed one is skipped. Two runs a whole
             // second apart land in the same slot and the second one is skipped too, so a stalled
             // thread can lose a tick.
