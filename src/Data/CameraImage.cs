@@ -116,7 +116,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Data
         /// </summary>
         internal bool IsSnapshotTimedOut()
         {
-            return Helper.IsTimedOut(SnapshotTime, 60);
+            return Helper.IsTimedOut(SnapshotTime, MonitorWallConstants.SnapshotTimeout);
         }
 
         private void SetEnabled()
@@ -139,7 +139,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Data
         /// </summary>
         internal bool IsSnapshotTimedOutFromCache()
         {
-            return Helper.IsTimedOut(LastRequestTime, 600);
+            return Helper.IsTimedOut(LastRequestTime, MonitorWallConstants.CachingTimeoutWhenSnapshotNotNeeded);
         }
 
         /// <summary>
@@ -148,7 +148,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Data
         /// </summary>
         internal bool SetEnabledWhenDisabledAndTimeout()
         {
-            if (!Enabled && Helper.IsTimedOut(DisablingTime, 600))
+            if (!Enabled && Helper.IsTimedOut(DisablingTime, MonitorWallConstants.DisabledDeviceTimeout))
             {
                 SetEnabled();
                 return true;

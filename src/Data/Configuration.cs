@@ -110,9 +110,9 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Data
 
 					VideoMonitorNumber = videoMonitorNumberArgument.Value;
 					// Monitor numbers start at 1. Zero, negative or missing values all become 1.
-					if (VideoMonitorNumber < 1)
+					if (VideoMonitorNumber < MonitorWallConstants.VideoMonitorNumberMinValue)
 					{
-						VideoMonitorNumber = 1;
+						VideoMonitorNumber = MonitorWallConstants.VideoMonitorNumberMinValue;
 					}
 
 					// Both names default to true and the results are combined with AND. Thumbnails

@@ -67,7 +67,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Data
 
                 fileNameAndPath = Path.Combine(configPath, configFileName);
 
-                this.timerFileWatcher.Interval = 2000; // 2 sec
+                this.timerFileWatcher.Interval = MonitorWallConstants.TimerFileWatcherDelay; // 2 sec
                 this.timerFileWatcher.Elapsed += OnTimerFileWatcher;
 
                 // The filter limits events to the configured file name, and Created is handled

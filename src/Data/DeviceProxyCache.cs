@@ -287,7 +287,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Data
                                 cachedDeviceProxyWrapper.SetNeeded(false);
                             }
 
-                            if (cachedDeviceProxyWrapper.IsToOld(60)) // clean up later because of performance
+                            if (cachedDeviceProxyWrapper.IsToOld(MonitorWallConstants.UnneededDevicesKeepInCache)) // clean up later because of performance
                             {
                                 ipAddressesAndPortNoOfRemovableDevices.Add(ipAddressAndPortNo);
                             }

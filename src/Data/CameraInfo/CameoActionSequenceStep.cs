@@ -74,7 +74,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Data.CameraInfo
             // Example: start 12:00:00 with dwell 10 s gives planned end 12:00:10 and timeout
             // 12:00:40; the 30 s grace is fixed.
             timeStepUntil = timeStepStarted + new TimeSpan(0, 0, dwellTime);
-            timeStepUntilTimeout = timeStepUntil + new TimeSpan(0, 0, 30);
+            timeStepUntilTimeout = timeStepUntil + new TimeSpan(0, 0, MonitorWallConstants.TimeoutToFinishSequenceStep);
         }
 
         internal void ActionDone()
