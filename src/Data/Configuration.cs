@@ -118,9 +118,9 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Data
 					// Both names default to true and the results are combined with AND. Thumbnails
 					// are on unless either name is set to false, even though the constructor
 					// default is false.
-					var showThumbnailsArgument = commandLine.ArgumentAsBool("t", true);
-					var showThumbnailsArgumentShort = commandLine.ArgumentAsBool("showThumbnails", true);
-					ShowThumbnails = showThumbnailsArgument.Value && showThumbnailsArgumentShort.Value;
+					var showThumbnailsArgumentShort = commandLine.ArgumentAsBool("t", true);
+					var showThumbnailsArgument = commandLine.ArgumentAsBool("showThumbnails", true);
+					ShowThumbnails = showThumbnailsArgumentShort.Value && showThumbnailsArgument.Value;
 
 					var languageArgument = commandLine.ArgumentAsString("l", string.Empty);
 					if (string.IsNullOrEmpty(languageArgument.Value))
