@@ -159,7 +159,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Data
                 // The big cameo spans one cell less than the row count on each side, leaving one
                 // row and one column for small tiles. Example: 4 rows give a 3x3 big cameo. A
                 // single thumbnail keeps size 1, because GridRows - 1 would be 0 there.
-                this.GridCameoSizeInThumbs = (uint)(this.NumThumbs > 1 ? this.GridRows - 1 : 1);
+                this.GridCameoSizeInThumbs = this.NumThumbs > 1 ? this.GridRows - 1 : 1;
             }
 
             this.GridNumberOfCameos = this.GridRows * this.GridColumns;
