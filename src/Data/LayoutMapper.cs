@@ -181,22 +181,22 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Data
             // The big cameo's first grid index doubles as the channel index it shows. Every cell
             // it covers is tagged with that value, so the big cameo takes the channel whose number
             // equals its own top-left grid index.
-            int fistGridIndexBigCameo = this.GetFirstGridIndexBigCameo();
-            if (fistGridIndexBigCameo != -1)
+            int firstGridIndexBigCameo = this.GetFirstGridIndexBigCameo();
+            if (firstGridIndexBigCameo != -1)
             {
                 for (int row = 0; row < this.GridCameoSizeInThumbs; row++)
                 {
                     for (int column = 0; column < this.GridCameoSizeInThumbs; column++)
                     {
-                        int gridIdx = (int)(row * this.GridColumns + column + fistGridIndexBigCameo);
+                        int gridIdx = (int)(row * this.GridColumns + column + firstGridIndexBigCameo);
                         // Cells outside the grid are skipped. The whole block is skipped if that
                         // channel number is beyond the channel count, so the cells stay free for
                         // ordinary channels.
                         if (gridIdx > -1 &&
                             gridIdx < this.mapGridIndex2ChannelIndex.Length &&
-                            fistGridIndexBigCameo < this.mapChannelIndex2GridIndex.Length)
+                            firstGridIndexBigCameo < this.mapChannelIndex2GridIndex.Length)
                         {
-                            this.mapGridIndex2ChannelIndex[gridIdx] = fistGridIndexBigCameo;
+                            this.mapGridIndex2ChannelIndex[gridIdx] = firstGridIndexBigCameo;
                         }
                     }
                 }
@@ -212,7 +212,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Data
                 {
                     // This skip happens only once, when the counter reaches that exact value. It
                     // relies on the big cameo's channel number being passed in ascending order.
-                    if (channelIndex == fistGridIndexBigCameo)
+                    if (channelIndex == firstGridIndexBigCameo)
                     {
                         channelIndex++;
                     }
@@ -698,12 +698,12 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Data
                     gridIndex >= 0 &&
                     gridIndex < this.mapGridIndex2ChannelIndex.Length)
                 {
-                    int fistGridIndexBigCameo = this.GetFirstGridIndexBigCameo();
-                    if (fistGridIndexBigCameo != -1)
+                    int firstGridIndexBigCameo = this.GetFirstGridIndexBigCameo();
+                    if (firstGridIndexBigCameo != -1)
                     {
                         // A cell belongs to the big cameo when it carries the big cameo's channel
                         // number. That value equals its first grid index.
-                        return this.mapGridIndex2ChannelIndex[gridIndex] == fistGridIndexBigCameo;
+                        return this.mapGridIndex2ChannelIndex[gridIndex] == firstGridIndexBigCameo;
                     }
                 }
             }
