@@ -113,33 +113,33 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Data.CameraInfo
         /// </summary>
         internal string GetTooltipString()
         {
-            string sStr = string.Empty;
+            string sTooltip = string.Empty;
 
             if (!string.IsNullOrEmpty(CameraName))
             {
-                sStr = string.Format(Resources.TooltipCameraName, CameraName);
+                sTooltip = string.Format(Resources.TooltipCameraName, CameraName);
             }
 
             string sAddr = GetIpAddressAndInputNumberAsString(true);
             if (!string.IsNullOrEmpty(sAddr))
             {
-                if(!string.IsNullOrEmpty(sStr))
+                if(!string.IsNullOrEmpty(sTooltip))
                 {
-                    sStr += "\r\n";
+                    sTooltip += "\r\n";
                 }
-                sStr += sAddr;
+                sTooltip += sAddr;
             }
 
             if (!string.IsNullOrEmpty(LogicalNumber))
             {
-                if (!string.IsNullOrEmpty(sStr))
+                if (!string.IsNullOrEmpty(sTooltip))
                 {
-                    sStr += "\r\n";
+                    sTooltip += "\r\n";
                 }
-                sStr += string.Format(Resources.TooltipLogicalNumber, LogicalNumber);
+                sTooltip += string.Format(Resources.TooltipLogicalNumber, LogicalNumber);
             }
 
-            return sStr;
+            return sTooltip;
         }
 
         internal override string GetInfoString()
