@@ -1,6 +1,3 @@
-using Ixdalin.Vms.Client.MonitorWallControl.Data;
-using Ixdalin.VideoSDK.GCALib;
-
 namespace Ixdalin.Vms.Client.MonitorWallControl.Data
 {
     /// <summary>
