@@ -971,14 +971,14 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.ViewModel
 
             if (imageMgr != null)
             {
+                string connectionString;
                 string hashKey;
-                string ipAddressString;
-                string inputNumberString;
-                uint streamNumber;
+                string ipAddressAndPortNo;
+                uint inputNumber;
                 vsdkOutputMgr.CameoMappingList.GetCameoHashKeyAndConnectionInfo(channelIndex, 
-                    out hashKey, out ipAddressString, out inputNumberString, out streamNumber);
+                    out connectionString, out hashKey, out ipAddressAndPortNo, out inputNumber);
                 return imageMgr.GetSnapshot(
-                    hashKey, ipAddressString, inputNumberString, streamNumber,
+                    connectionString, hashKey, ipAddressAndPortNo, inputNumber,
                     state, out overlayImage, out waitSymbol);
             }
 
