@@ -24,8 +24,8 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.View
         private MonitorWallCameoDisplay cameoDisplay;
         private bool layoutInitialized;
         private ContextMenuStrip contextMenuStrip;
-        private ToolStripMenuItem toolStripMenuItem1;
-        private ToolStripMenuItem toolStripMenuItem2;
+        private ToolStripMenuItem toolStripMenuItemClearCell;
+        private ToolStripMenuItem toolStripMenuItemClearAll;
         private ToolTip toolTip;
         private bool disposeInitiated;
         private delegate Image GetSnapshotDelegate();
@@ -81,12 +81,12 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.View
             BackColor = System.Drawing.Color.FromArgb(120, 120, 120);
 
             contextMenuStrip = new ContextMenuStrip();
-            toolStripMenuItem1 = new ToolStripMenuItem { Text = Resources.Resources.ContextMenuClear };
-            contextMenuStrip.Items.Add(toolStripMenuItem1);
-            toolStripMenuItem1.Click += OnClickClearCell;
-            toolStripMenuItem2 = new ToolStripMenuItem { Text = Resources.Resources.ContextMenuClearAll };
-            contextMenuStrip.Items.Add(toolStripMenuItem2);
-            toolStripMenuItem2.Click += OnClickClearAll;
+            toolStripMenuItemClearCell = new ToolStripMenuItem { Text = Resources.Resources.ContextMenuClear };
+            contextMenuStrip.Items.Add(toolStripMenuItemClearCell);
+            toolStripMenuItemClearCell.Click += OnClickClearCell;
+            toolStripMenuItemClearAll = new ToolStripMenuItem { Text = Resources.Resources.ContextMenuClearAll };
+            contextMenuStrip.Items.Add(toolStripMenuItemClearAll);
+            toolStripMenuItemClearAll.Click += OnClickClearAll;
 
             cbLayout.Enabled = false;
             brushDialogBackground = new SolidBrush(System.Drawing.Color.FromArgb(120, 120, 120));
@@ -303,8 +303,8 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.View
                         bool isSequence = controller.IsSequence(channelIndex);
                         CameoConnection.ConnectionState connectionState = controller.GetState(channelIndex);
 
-                        Image startImage, endImage;
-                        Image cameoSnapshot = controller.GetSnapshot(channelIndex, connectionState, out startImage, out endImage);
+                        Image overlayImage, waitSymbol;
+                        Image cameoSnapshot = controller.GetSnapshot(channelIndex, connectionState, out overlayImage, out waitSymbol);
 
                         // The title is drawn for any channel that is not Unavailable, and also for
                         // sequences even if they are Unavailable.
@@ -315,7 +315,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.View
                             cameoDisplay.DrawCameoTitleText(e.Graphics, cellRect, indent, displayText);
                         }
 
-                        cameoDisplay.DrawCameoContent(e.Graphics, cellRect, connectionState, cameoSnapshot, startImage, endImage);
+                        cameoDisplay.DrawCameoContent(e.Graphics, cellRect, connectionState, cameoSnapshot, overlayImage, waitSymbol);
 
                         if (connectionState != CameoConnection.ConnectionState.Unavailable)
                         {
