@@ -119,42 +119,42 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.ViewModel
             if (string.IsNullOrEmpty(connectionString))
                 return false;
 
-            var cs = new ConnectionInfo(connectionString);
+            var connectionInfo = new ConnectionInfo(connectionString);
             VsdkDeviceProxyWrapper deviceProxyWrapper = null;
             // A cache hit can hold a null proxy from an earlier failed attempt. In that case no
             // new connection is started: listeners are told at once, with a null wrapper and
             // alreadyConnected false.
-            if (this.deviceProxyCache.TryFindDeviceProxyWrapper(cs.IpAddressAndPortNo, out deviceProxyWrapper))
+            if (this.deviceProxyCache.TryFindDeviceProxyWrapper(connectionInfo.IpAddressAndPortNo, out deviceProxyWrapper))
             {
                 // The address is queued before OnConnectionChanged runs, because that method only
                 // notifies addresses that are still in the pending list.
                 lock (this.decodersToConnect)
-                    this.decodersToConnect.Add(cs.IpAddressAndPortNo);
+                    this.decodersToConnect.Add(connectionInfo.IpAddressAndPortNo);
 
                 var alreadyConnected = false;
                 if (deviceProxyWrapper != null)
                 {
                     var connectionState = deviceProxyWrapper.GetConnectionState(this.control);
-                    Logger.InfoFormat("Use existing device proxy to decoder with IP address {0}, ConnectionState: {1}", cs.IpAddressAndPortNo, connectionState);
+                    Logger.InfoFormat("Use existing device proxy to decoder with IP address {0}, ConnectionState: {1}", connectionInfo.IpAddressAndPortNo, connectionState);
                     alreadyConnected = IsDeviceConnected(connectionState);
                 }
                 else
                 {
-                    Logger.InfoFormat("Device proxy (decoder IP address {0}) cached, but not connected", cs.IpAddressAndPortNo);
+                    Logger.InfoFormat("Device proxy (decoder IP address {0}) cached, but not connected", connectionInfo.IpAddressAndPortNo);
                 }
 
                 // A proxy that exists but is not connected is passed on as null, so listeners see
                 // the same thing as for a failed connection.
-                this.OnConnectionChanged(cs.IpAddressAndPortNo, alreadyConnected ? deviceProxyWrapper : null, alreadyConnected);
+                this.OnConnectionChanged(connectionInfo.IpAddressAndPortNo, alreadyConnected ? deviceProxyWrapper : null, alreadyConnected);
                 return true;
             }
 
             // The address is queued before the connect call starts, so a result that comes back
             // quickly still finds it pending. If starting fails, the entry leaves the queue.
             lock (this.decodersToConnect)
-                this.decodersToConnect.Add(cs.IpAddressAndPortNo);
+                this.decodersToConnect.Add(connectionInfo.IpAddressAndPortNo);
 
-            Logger.InfoFormat("Connecting decoder with IP address {0}", cs.IpAddressAndPortNo);
+            Logger.InfoFormat("Connecting decoder with IP address {0}", connectionInfo.IpAddressAndPortNo);
             try
             {
                 // After Dispose the connector is null. The connect is then skipped, but the method
@@ -164,9 +164,9 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.ViewModel
             }
             catch (Exception ex)
             {
-                Logger.InfoFormat("Failed to start asynchronous decoder connection; IP address {0} {1}", cs.IpAddressAndPortNo, ex);
+                Logger.InfoFormat("Failed to start asynchronous decoder connection; IP address {0} {1}", connectionInfo.IpAddressAndPortNo, ex);
                 lock (this.decodersToConnect)
-                    this.decodersToConnect.Remove(cs.IpAddressAndPortNo);
+                    this.decodersToConnect.Remove(connectionInfo.IpAddressAndPortNo);
                 return false;
             }
             return true;
@@ -231,23 +231,23 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.ViewModel
         {
             // The connection string is parsed again so the cache key matches the one
             // ConnectDecoderAsync used.
-            var cs = new ConnectionInfo(connectionString);
-            Logger.InfoFormat("VSDK event: DeviceConnector.ConnectResult {0} {1}", cs.IpAddressAndPortNo, connectResult);
+            var connectionInfo = new ConnectionInfo(connectionString);
+            Logger.InfoFormat("VSDK event: DeviceConnector.ConnectResult {0} {1}", connectionInfo.IpAddressAndPortNo, connectResult);
             try
             {
                 bool useProxy = false;
                 if (deviceProxy == null)
                 {
-                    Logger.InfoFormat("Could not connect to device with IP address {0}", cs.IpAddressAndPortNo);
+                    Logger.InfoFormat("Could not connect to device with IP address {0}", connectionInfo.IpAddressAndPortNo);
                 }
                 else if (IsDeviceConnected(connectResult))
                 {
-                    Logger.InfoFormat("Connection to device with IP address {0} established", cs.IpAddressAndPortNo);
+                    Logger.InfoFormat("Connection to device with IP address {0} established", connectionInfo.IpAddressAndPortNo);
                     useProxy = true;
                 }
                 else
                 {
-                    Logger.InfoFormat("Connection request to device with IP address {0} failed ({1})", cs.IpAddressAndPortNo, connectResult.ToString());
+                    Logger.InfoFormat("Connection request to device with IP address {0} failed ({1})", connectionInfo.IpAddressAndPortNo, connectResult.ToString());
                     // A denied licence or a full session count can still hand back a proxy. It is
                     // disconnected here because it is not cached for use.
                     if (connectResult == ConnectResultEnum.LicenseDenied
@@ -259,7 +259,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.ViewModel
                         }
                         catch (Exception ex)
                         {
-                            Logger.InfoFormat("Failed to disconnect device proxy {0} {1}", cs.IpAddressAndPortNo, ex);
+                            Logger.InfoFormat("Failed to disconnect device proxy {0} {1}", connectionInfo.IpAddressAndPortNo, ex);
                         }
                     }
                 }
@@ -267,15 +267,15 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.ViewModel
                 // A failed or denied result is still stored, with a null proxy, so later lookups
                 // find the address cached instead of starting a new connection. Listeners then get
                 // that null wrapper and treat the device as not connected.
-                var deviceProxyWrapper = this.deviceProxyCache.AddOrUpdateDeviceProxy(cs.IpAddressAndPortNo, useProxy ? deviceProxy : null);
+                var deviceProxyWrapper = this.deviceProxyCache.AddOrUpdateDeviceProxy(connectionInfo.IpAddressAndPortNo, useProxy ? deviceProxy : null);
                 // Passing false makes camera listeners treat this as a new connection, not as
                 // reuse of a proxy found in the cache.
-                this.OnConnectionChanged(cs.IpAddressAndPortNo, deviceProxyWrapper, false);
+                this.OnConnectionChanged(connectionInfo.IpAddressAndPortNo, deviceProxyWrapper, false);
             }
             catch (Exception ex)
             {
-                Logger.InfoFormat("Error in ConnectResult event handler; IP address {0} {1}", cs.IpAddressAndPortNo, ex);
-                this.OnConnectionChanged(cs.IpAddressAndPortNo, null, false);
+                Logger.InfoFormat("Error in ConnectResult event handler; IP address {0} {1}", connectionInfo.IpAddressAndPortNo, ex);
+                this.OnConnectionChanged(connectionInfo.IpAddressAndPortNo, null, false);
             }
         }
 
@@ -325,9 +325,9 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.ViewModel
             var found = false;
             lock (this.decodersToConnect)
             {
-                foreach (var str in this.decodersToConnect)
+                foreach (var decoderToConnect in this.decodersToConnect)
                 {
-                    if (str == ipAddressAndPortNo)
+                    if (decoderToConnect == ipAddressAndPortNo)
                     {
                         found = true;
                         break;
