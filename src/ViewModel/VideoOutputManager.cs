@@ -434,8 +434,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.ViewModel
 
         private bool UpdateChannel(int channelIndex, string ipAddressAndPortNo, uint cameraNo)
         {
-            bool channelChanged = CameoMappingList.UpdateChannel(channelIndex, ipAddressAndPortNo, cameraNo);
-            return channelChanged;
+            return CameoMappingList.UpdateChannel(channelIndex, ipAddressAndPortNo, cameraNo);
         }
 
         /// <summary>
