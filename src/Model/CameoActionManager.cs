@@ -164,9 +164,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Model
             this.ClearChannel(channelIndex);
           }
 
-          CameoActionDisconnect cameoActionDisconnect = new CameoActionDisconnect();
-
-          this.CameoActions[channelIndex].Add(cameoActionDisconnect);
+          this.CameoActions[channelIndex].Add(new CameoActionDisconnect());
         }
       }
     }
@@ -197,12 +195,12 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Model
         {
           dataReader.Read(dragDropDataString);
 
-          int sequenceStepCount = dataReader.SequenceList.Count;
+          int sequenceCount = dataReader.SequenceList.Count;
 
-          if (sequenceStepCount > 0)
+          if (sequenceCount > 0)
           {
             // Sequence
-            for (int i = 0; i < sequenceStepCount; i++)
+            for (int i = 0; i < sequenceCount; i++)
             {
               int channelIndextoClear = channelStartIndex + i;
 
@@ -215,7 +213,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Model
               }
             }
 
-            for (int sequenceIndex = 0; sequenceIndex < sequenceStepCount; sequenceIndex++)
+            for (int sequenceIndex = 0; sequenceIndex < sequenceCount; sequenceIndex++)
             {
               int targetChannelIndex = channelStartIndex + sequenceIndex;
 
@@ -238,7 +236,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Model
                   {
                     itemToAdd = new CameoActionSingleStep { SequenceIndex = stepIndexOfSequence };
                     itemToAdd.CopyFrom(connectCamera.CameoToConnect);
-                    this.controller.AddCameraConfigurationIfNew((CameoActionSingleStep)itemToAdd);
+                    this.controller.AddCameraConfigurationIfNew(itemToAdd);
                   }
 
                   // Steps that are not a usable camera connect, including clean-cameo steps,
@@ -255,7 +253,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Model
                   // example, a start of 2 with 3 sequences gives channel 3 the partners {2, 4},
                   // limited to visible and existing channels.
                   for (uint i = (uint)channelStartIndex;
-                      i < channelStartIndex + sequenceStepCount && i < numberOfVisibleCameos && i < this.CameoActions.Count;
+                      i < channelStartIndex + sequenceCount && i < numberOfVisibleCameos && i < this.CameoActions.Count;
                       i++)
                   {
                     if (i != targetChannelIndex)
@@ -328,8 +326,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Model
     protected override void OnWork()
     {
       DateTime nowUtc = DateTime.UtcNow;
-      int ms = nowUtc.Millisecond;
-      int refreshIndex = ms / 250;
+      int refreshIndex = nowUtc.Millisecond / 250;
 
       if (this.lastRunMerker != refreshIndex)
       {
