@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Ixdalin.Vms.Client.MonitorWallControl.Data;
 using Ixdalin.Vms.Client.MonitorWallControl.Data.CameraInfo;
 using Ixdalin.Vms.Client.MonitorWallControl.AutomationLayer;
 using DragDropData = Ixdalin.Vms.Client.MonitorWallControl.Data.DragDropData;
@@ -315,7 +316,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Model
 
     protected override int ThreadWaitTime()
     {
-      return 50;
+      return MonitorWallConstants.WaitTimeBetweenWorkerThreadCycles;
     }
 
     /// <summary>
@@ -326,7 +327,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Model
     protected override void OnWork()
     {
       DateTime nowUtc = DateTime.UtcNow;
-      int refreshIndex = nowUtc.Millisecond / 250;
+      int refreshIndex = nowUtc.Millisecond / MonitorWallConstants.TimeBetweenCameoActions;
 
       if (this.lastRunMerker != refreshIndex)
       {
@@ -342,7 +343,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Model
         Logger.Debug("SEQUENCE: DoWork starting next loop");
       }
 
-      if (nowUtc > this.lastConnectionCheckTime + System.TimeSpan.FromSeconds(30.0))
+      if (nowUtc > this.lastConnectionCheckTime + System.TimeSpan.FromSeconds(MonitorWallConstants.TimeBetweenConnectionChecks))
       {
         this.controller.CheckConnectionToDecoder();
         this.controller.CheckConnectionToEncoders();

@@ -323,7 +323,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Model
         protected override int ThreadWaitTime()
         {
             // start fast if a job is pending
-            return (jobList.Count > 0) ? 1 : 500;
+            return (jobList.Count > 0) ? 1 : MonitorWallConstants.WaitTimeBetweenWorkerThreadCyclesImageManager;
         }
 
         private ulong imageGetCounter = 0;
@@ -456,7 +456,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Model
         private bool IsSnapshotGettingTimedOutOrShutdown(DateTime startTime, String hashKey, int timeoutTime)
         {
             // After 30 seconds the entry is disabled, so it is not fetched again right away.
-            if (Helper.IsTimedOut(startTime, 30))
+            if (Helper.IsTimedOut(startTime, MonitorWallConstants.SnapshotGettingTimeout))
             {
                 if (!String.IsNullOrEmpty(hashKey))
                 {
