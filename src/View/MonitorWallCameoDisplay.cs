@@ -50,11 +50,11 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.View
             this.brushCameoConnected = null;
             this.brushCameoDisconnected = null;
             this.brushCameoDisconnectedOnFailure = null;
-            this.brushCameoTitle = new SolidBrush(Color.FromArgb(136, 164, 206));
+            this.brushCameoTitle = new SolidBrush(Color.FromArgb(MonitorWallConstants.ColorCameoTitleRed, MonitorWallConstants.ColorCameoTitleGreen, MonitorWallConstants.ColorCameoTitleBlue));
             this.brushLogicalNoBackground = new SolidBrush(Color.FromArgb(50, Color.Gray));
             this.brushBlack = new SolidBrush(Color.Black);
-            this.penCameoBorder1 = new Pen(Color.FromArgb(172, 172, 172), 1.0F);
-            this.penCameoBorder2 = new Pen(Color.FromArgb(72, 72, 72), 1.0F);
+            this.penCameoBorder1 = new Pen(Color.FromArgb(MonitorWallConstants.Color1CameoBorderRed, MonitorWallConstants.Color1CameoBorderGreen, MonitorWallConstants.Color1CameoBorderBlue), 1.0F);
+            this.penCameoBorder2 = new Pen(Color.FromArgb(MonitorWallConstants.Color2CameoBorderRed, MonitorWallConstants.Color2CameoBorderGreen, MonitorWallConstants.Color2CameoBorderBlue), 1.0F);
 
             // Static cameo text graphics
             this.brushTextTitle = new SolidBrush(Color.Black);
@@ -238,14 +238,14 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.View
                 // Cameos not at y=0 take the gradient band that matches their own Y position,
                 // since the brush is not translated to the rectangle.
                 this.brushCameoConnected = new LinearGradientBrush(new Point(this.gradientDimension.X / 2, 0), 
-                    new Point(this.gradientDimension.X / 2, this.gradientDimension.Y), Color.FromArgb(158, 184, 233), 
-                    Color.FromArgb(3, 29, 60));
+                    new Point(this.gradientDimension.X / 2, this.gradientDimension.Y), Color.FromArgb(MonitorWallConstants.ColorCameoConnected1Red, MonitorWallConstants.ColorCameoConnected1Green, MonitorWallConstants.ColorCameoConnected1Blue), 
+                    Color.FromArgb(MonitorWallConstants.ColorCameoConnected2Red, MonitorWallConstants.ColorCameoConnected2Green, MonitorWallConstants.ColorCameoConnected2Blue));
                 this.brushCameoDisconnected = new LinearGradientBrush(new Point(this.gradientDimension.X / 2, 0), 
-                    new Point(this.gradientDimension.X / 2, this.gradientDimension.Y), Color.FromArgb(153, 156, 162),
-                    Color.FromArgb(89, 92, 98));
+                    new Point(this.gradientDimension.X / 2, this.gradientDimension.Y), Color.FromArgb(MonitorWallConstants.ColorCameoDisconnected1Red, MonitorWallConstants.ColorCameoDisconnected1Green, MonitorWallConstants.ColorCameoDisconnected1Blue),
+                    Color.FromArgb(MonitorWallConstants.ColorCameoDisconnected2Red, MonitorWallConstants.ColorCameoDisconnected2Green, MonitorWallConstants.ColorCameoDisconnected2Blue));
                 this.brushCameoDisconnectedOnFailure = new LinearGradientBrush(new Point(this.gradientDimension.X / 2, 0),
-                    new Point(this.gradientDimension.X/ 2, this.gradientDimension.Y), Color.FromArgb(215, 215, 215), 
-                    Color.FromArgb(5, 5, 5));
+                    new Point(this.gradientDimension.X/ 2, this.gradientDimension.Y), Color.FromArgb(MonitorWallConstants.ColorCameoDisconnectedOnFailure1Red, MonitorWallConstants.ColorCameoDisconnectedOnFailure1Green, MonitorWallConstants.ColorCameoDisconnectedOnFailure1Blue), 
+                    Color.FromArgb(MonitorWallConstants.ColorCameoDisconnectedOnFailure2Red, MonitorWallConstants.ColorCameoDisconnectedOnFailure2Green, MonitorWallConstants.ColorCameoDisconnectedOnFailure2Blue));
             }
         }
 
@@ -367,8 +367,8 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.View
             // The content area starts under the 16-pixel title band and leaves one pixel for the
             // border on each side. On tiles smaller than that, the width or height can go
             // negative.
-            var r = new Rectangle(rectCameo.X + 1, rectCameo.Y + 16, 
-                rectCameo.Width - 1 - 1, rectCameo.Height - 16 - 1);
+            var r = new Rectangle(rectCameo.X + MonitorWallConstants.CellBorder, rectCameo.Y + MonitorWallConstants.CellTopBorder, 
+                rectCameo.Width - MonitorWallConstants.CellBorder - MonitorWallConstants.CellBorder, rectCameo.Height - MonitorWallConstants.CellTopBorder - MonitorWallConstants.CellBorder);
 
             if (brush != null)
             {
@@ -530,12 +530,12 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.View
         {
             if (!string.IsNullOrEmpty(outputText))
             {
-                var rContent = new Rectangle(rectCameo.X + 1, rectCameo.Y + 16,
-                    rectCameo.Width - 1 - 1, rectCameo.Height - 16 - 1);
+                var rContent = new Rectangle(rectCameo.X + MonitorWallConstants.CellBorder, rectCameo.Y + MonitorWallConstants.CellTopBorder,
+                    rectCameo.Width - MonitorWallConstants.CellBorder - MonitorWallConstants.CellBorder, rectCameo.Height - MonitorWallConstants.CellTopBorder - MonitorWallConstants.CellBorder);
                 // The number goes in a band from 60% to 90% of the content height, below the
                 // vertical middle of the picture.
-                var r = new Rectangle(rContent.X + 1, rContent.Y + (int)(rContent.Height * 0.6),
-                    rContent.Width - 2, (int)(rContent.Height * 0.3));
+                var r = new Rectangle(rContent.X + 1, rContent.Y + (int)(rContent.Height * MonitorWallConstants.LogicalNumberYPosPercentages),
+                    rContent.Width - 2, (int)(rContent.Height * MonitorWallConstants.LogicalNumberHeightPercentages));
 
                 // midpoint of r
                 var mid = new PointF(r.X + r.Width / 2, r.Y + r.Height / 2);
