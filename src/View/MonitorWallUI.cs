@@ -78,7 +78,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.View
             labelStatus.Text = Resources.Resources.MainWindowStatus;
             vsdkAxCameo1.Text = string.Empty;
             Text = Resources.Resources.MainWindowTitle;
-            BackColor = System.Drawing.Color.FromArgb(120, 120, 120);
+            BackColor = System.Drawing.Color.FromArgb(MonitorWallConstants.ColorBackgroundRed, MonitorWallConstants.ColorBackgroundGreen, MonitorWallConstants.ColorBackgroundBlue);
 
             contextMenuStrip = new ContextMenuStrip();
             toolStripMenuItemClearCell = new ToolStripMenuItem { Text = Resources.Resources.ContextMenuClear };
@@ -89,8 +89,8 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.View
             toolStripMenuItemClearAll.Click += OnClickClearAll;
 
             cbLayout.Enabled = false;
-            brushDialogBackground = new SolidBrush(System.Drawing.Color.FromArgb(120, 120, 120));
-            brushCameoOnEncoderDisconnected = new SolidBrush(System.Drawing.Color.FromArgb(48, 48, 48));
+            brushDialogBackground = new SolidBrush(System.Drawing.Color.FromArgb(MonitorWallConstants.ColorBackgroundRed, MonitorWallConstants.ColorBackgroundGreen, MonitorWallConstants.ColorBackgroundBlue));
+            brushCameoOnEncoderDisconnected = new SolidBrush(System.Drawing.Color.FromArgb(MonitorWallConstants.ColorEncoderDisconnectedRed, MonitorWallConstants.ColorEncoderDisconnectedGreen, MonitorWallConstants.ColorEncoderDisconnectedBlue));
 
             cameoDisplay = new MonitorWallCameoDisplay();
 
@@ -137,12 +137,12 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.View
                 rowCount = layoutMapper.GridRows;
             }
 
-            lableSelectLayout.Left = 4;
-            lableSelectLayout.Top = 9;
-            cbLayout.Left = 78;
-            cbLayout.Top = 6;
-            line1.Left = 0;
-            line1.Top = 32;
+            lableSelectLayout.Left = MonitorWallConstants.LableSelectLayoutLeft;
+            lableSelectLayout.Top = MonitorWallConstants.LableSelectLayoutTop;
+            cbLayout.Left = MonitorWallConstants.CbLayoutLeft;
+            cbLayout.Top = MonitorWallConstants.CbLayoutTop;
+            line1.Left = MonitorWallConstants.Line1Left;
+            line1.Top = MonitorWallConstants.Line1Top;
 
 
             int tableWidth = 1;
@@ -150,7 +150,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.View
             int tableXmargin = 0;
             int tableYmargin = 0;
 
-            int availableWidth = this.ClientSize.Width - 2 * 4;
+            int availableWidth = this.ClientSize.Width - 2 * MonitorWallConstants.TableMinBorder;
 
             const int margin = 37; // top
             const int bottomMargin = 25;
@@ -196,7 +196,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.View
                 return;
             }
 
-            Rectangle newBounds = new Rectangle(new System.Drawing.Point(tableXmargin + 4, tableYmargin + margin), new System.Drawing.Size(tableWidth, tableHeight));
+            Rectangle newBounds = new Rectangle(new System.Drawing.Point(tableXmargin + MonitorWallConstants.TableMinBorder, tableYmargin + margin), new System.Drawing.Size(tableWidth, tableHeight));
             tableLayout.Bounds = newBounds;
 
 
@@ -877,7 +877,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.View
             {
                 e.Cancel = true;
                 disposeInitiated = true;
-                timerClose.Interval = 100;
+                timerClose.Interval = MonitorWallConstants.ShutdownDelay;
                 timerClose.Tick += OnTimerTick;
                 timerClose.Start();
             }
