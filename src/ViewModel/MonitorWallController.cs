@@ -450,7 +450,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.ViewModel
                 // Monitor numbers are 1-based: with 4 video outputs, values 1 to 4 are valid and 0
                 // or 5 set InvalidMonitorNumber, which tears down the output manager below even
                 // though the device itself is connected.
-                isValidMonitorNo = videoMonitorNumber >= 1
+                isValidMonitorNo = videoMonitorNumber >= MonitorWallConstants.VideoMonitorNumberMinValue
                     && !(videoMonitorNumber >
                          vsdkDeviceProxyWrapper.DeviceProxy.VideoOutputs.Count);
 
