@@ -388,7 +388,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.View
                     if ((long)image.Height * r.Width > (long)image.Width * r.Height)
                     {
                         // limit by image height
-                        var ratio = (float)r2.Height / (float)r2.Width;
+                        var ratio = (float)r2.Height / r2.Width;
                         r2.Height = r.Height;
                         r2.Width = (int)(r.Height / ratio);
 
@@ -402,7 +402,7 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.View
                     else
                     {
                         // limit by image width
-                        var ratio = (float)r2.Height / (float)r2.Width;
+                        var ratio = (float)r2.Height / r2.Width;
                         r2.Width = r.Width;
                         r2.Height = (int)(r.Width * ratio);
                     }
