@@ -309,32 +309,32 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.View
             this.CalculateGradientBrush(new Point(rectCameo.Width, rectCameo.Height));
 
             // States not listed below keep the disconnected brush.
-            Brush b = this.brushCameoDisconnected;
+            Brush brush = this.brushCameoDisconnected;
 
             switch (state)
             {
                 case CameraInfo.CameoConnection.ConnectionState.Connecting:
                 case CameraInfo.CameoConnection.ConnectionState.Disconnecting:
-                    b = this.brushCameoConnected;
+                    brush = this.brushCameoConnected;
                     break;
 
                 case CameraInfo.CameoConnection.ConnectionState.Connected:
                     // When connected and an image is present, the background is black, so
                     // letterbox bars around the scaled image look neutral.
-                    b = (image != null) ? this.brushBlack : this.brushCameoConnected;
+                    brush = (image != null) ? this.brushBlack : this.brushCameoConnected;
                     break;
 
                 case CameraInfo.CameoConnection.ConnectionState.Disconnected:
-                    b = this.brushCameoDisconnected;
+                    brush = this.brushCameoDisconnected;
                     break;
 
                 case CameraInfo.CameoConnection.ConnectionState.DisconnectedOnFailure:
-                    b = this.brushCameoDisconnectedOnFailure;
+                    brush = this.brushCameoDisconnectedOnFailure;
                     break;
             }
 
             // Draw background
-            DrawCameoContent(graphics, rectCameo, b, image, true, true);
+            DrawCameoContent(graphics, rectCameo, brush, image, true, true);
             
             // Draw overlay
             if (overlayImage != null)
@@ -367,75 +367,75 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.View
             // The content area starts under the 16-pixel title band and leaves one pixel for the
             // border on each side. On tiles smaller than that, the width or height can go
             // negative.
-            var r = new Rectangle(rectCameo.X + MonitorWallConstants.CellBorder, rectCameo.Y + MonitorWallConstants.CellTopBorder, 
+            var rect = new Rectangle(rectCameo.X + MonitorWallConstants.CellBorder, rectCameo.Y + MonitorWallConstants.CellTopBorder, 
                 rectCameo.Width - MonitorWallConstants.CellBorder - MonitorWallConstants.CellBorder, rectCameo.Height - MonitorWallConstants.CellTopBorder - MonitorWallConstants.CellBorder);
 
             if (brush != null)
             {
-                graphics.FillRectangle(brush, r);
+                graphics.FillRectangle(brush, rect);
             }
 
             if (image != null && image.Width > 0 && image.Height > 0)
             {
-                var r2 = new Rectangle(r.X, r.Y, image.Width, image.Height);
+                var rectImage = new Rectangle(rect.X, rect.Y, image.Width, image.Height);
 
-                if (image.Width > r.Width || image.Height > r.Height || stretchImage) // resize
+                if (image.Width > rect.Width || image.Height > rect.Height || stretchImage) // resize
                 {
                     // This cross-multiplies the aspect ratios without division, in long so that
                     // large sizes cannot overflow. If the image is relatively taller than the
                     // area, the height is the limit. Example: 400x300 into 200x200 gives 300*200 <
                     // 400*200, so the width limits it to 200x150.
-                    if ((long)image.Height * r.Width > (long)image.Width * r.Height)
+                    if ((long)image.Height * rect.Width > (long)image.Width * rect.Height)
                     {
                         // limit by image height
-                        var ratio = (float)r2.Height / r2.Width;
-                        r2.Height = r.Height;
-                        r2.Width = (int)(r.Height / ratio);
+                        var ratio = (float)rectImage.Height / rectImage.Width;
+                        rectImage.Height = rect.Height;
+                        rectImage.Width = (int)(rect.Height / ratio);
 
                         // Within two pixels of the area, the size snaps to the full width or
                         // height so rounding does not leave a thin gap.
-                        if (r2.Width > r.Width - 2)
+                        if (rectImage.Width > rect.Width - 2)
                         {
-                            r2.Width = r.Width;
+                            rectImage.Width = rect.Width;
                         }
                     }
                     else
                     {
                         // limit by image width
-                        var ratio = (float)r2.Height / r2.Width;
-                        r2.Width = r.Width;
-                        r2.Height = (int)(r.Width * ratio);
+                        var ratio = (float)rectImage.Height / rectImage.Width;
+                        rectImage.Width = rect.Width;
+                        rectImage.Height = (int)(rect.Width * ratio);
                     }
 
-                    if (r2.Height > r.Height - 2)
+                    if (rectImage.Height > rect.Height - 2)
                     {
-                        r2.Height = r.Height;
+                        rectImage.Height = rect.Height;
                     }
                 }
 
                 if (!centerImage) // align top left
                 {
-                    r2.X = r.X;
-                    r2.Y = r.Y;
+                    rectImage.X = rect.X;
+                    rectImage.Y = rect.Y;
                 }
                 else // center
                 {
-                    r2.X = r.X + (r.Width - r2.Width) / 2;
-                    r2.Y = r.Y + (r.Height - r2.Height) / 2;
+                    rectImage.X = rect.X + (rect.Width - rectImage.Width) / 2;
+                    rectImage.Y = rect.Y + (rect.Height - rectImage.Height) / 2;
 
                     // The position is clamped so an image still wider than the area starts at its
                     // left or top edge instead of spilling outward.
-                    if (r2.X < r.X)
+                    if (rectImage.X < rect.X)
                     {
-                        r2.X = r.X;
+                        rectImage.X = rect.X;
                     }
-                    if (r2.Y < r.Y)
+                    if (rectImage.Y < rect.Y)
                     {
-                        r2.Y = r.Y;
+                        rectImage.Y = rect.Y;
                     }
                 }
 
-                graphics.DrawImage(image, r2);
+                graphics.DrawImage(image, rectImage);
             }
         }
         #endregion
