@@ -561,12 +561,12 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Model
                 {
                     foreach (CameoMapping mapping in this.cameoMappingList)
                     {
-                        string id = mapping.Cameo.HashKey;
+                        string hashKey = mapping.Cameo.HashKey;
                         // Unlike the encoder list, only channels in the Connected state contribute
                         // keys.
-                        if (!string.IsNullOrEmpty(id) && mapping.Cameo.State == CameoConnection.ConnectionState.Connected)
+                        if (!string.IsNullOrEmpty(hashKey) && mapping.Cameo.State == CameoConnection.ConnectionState.Connected)
                         {
-                            result.Add(id);
+                            result.Add(hashKey);
                         }
                     }
                 }
@@ -593,15 +593,15 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.Model
                     // A hash key shown on several channels adds each of those channels, and a key
                     // listed twice adds its channels twice; results are appended to the caller's
                     // list, not replacing it.
-                    foreach (string c in hashKeyListNewImages)
+                    foreach (string hashKey in hashKeyListNewImages)
                     {
-                        if (!string.IsNullOrEmpty(c))
+                        if (!string.IsNullOrEmpty(hashKey))
                         {
-                            foreach (CameoMapping m in this.cameoMappingList)
+                            foreach (CameoMapping mapping in this.cameoMappingList)
                             {
-                                if (c == m.Cameo.HashKey)
+                                if (hashKey == mapping.Cameo.HashKey)
                                 {
-                                    channelIds.Add(m.ChannelIndex);
+                                    channelIds.Add(mapping.ChannelIndex);
                                 }
                             }
                         }
