@@ -350,8 +350,8 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.ViewModel
             var decoderIpAddressAndPortNo = GetDecoderIpAddressAndPortNo();
 
             // remove proxy devices of old deocoder
-            var connectionStringsInUse = new List<string> {decoderIpAddressAndPortNo};
-            deviceProxyMgr.RemoveUnusedDeviceProxies(connectionStringsInUse);
+            var ipAddressesAndPortNoInUse = new List<string> {decoderIpAddressAndPortNo};
+            deviceProxyMgr.RemoveUnusedDeviceProxies(ipAddressesAndPortNoInUse);
 
             frontEnd.UpdateConnectionStatusString(
                 string.Format(Res.ConnectionStringConnectingTo, decoderIpAddressAndPortNo,
@@ -379,20 +379,20 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.ViewModel
 
             Logger.Debug("SEQUENCE: CheckConnectionToEncoders started");
 
-            var connectionStrings = // get ip address and port no of all used encoders..
+            var ipAddressesAndPortNoInUse = // get ip address and port no of all used encoders..
                 vsdkOutputMgr.CameoMappingList.GetConnectedEncodersIpAddressesAndPortNo();
 
             // ..and append decoder ip address and port no
-            connectionStrings.Add(GetDecoderIpAddressAndPortNo());
+            ipAddressesAndPortNoInUse.Add(GetDecoderIpAddressAndPortNo());
 
             // delete all currently unused device proxies except decoder
-            var removeDeviceProxiesList = deviceProxyMgr.RemoveUnusedDeviceProxies(connectionStrings);
+            var ipAddressesAndPortNoToConnect = deviceProxyMgr.RemoveUnusedDeviceProxies(ipAddressesAndPortNoInUse);
             // The returned list holds addresses whose proxies must be (re)created; each camera
             // mapped to them is reconnected.
-            if (removeDeviceProxiesList != null)
+            if (ipAddressesAndPortNoToConnect != null)
             {
                 // connect newly added device proxies
-                foreach (var ipAddressAndPortNo in removeDeviceProxiesList)
+                foreach (var ipAddressAndPortNo in ipAddressesAndPortNoToConnect)
                 {
                     // find all consumers ..
                     var consumersList = new List<CameraInfo.CameoConnection>();
