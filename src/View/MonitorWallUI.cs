@@ -24,8 +24,8 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.View
         private MonitorWallCameoDisplay cameoDisplay;
         private bool layoutInitialized;
         private ContextMenuStrip contextMenuStrip;
-        private ToolStripMenuItem toolStripMenuItemClearCell;
-        private ToolStripMenuItem toolStripMenuItemClearAll;
+        private ToolStripMenuItem menuItemClearCell;
+        private ToolStripMenuItem menuItemClearAll;
         private ToolTip toolTip;
         private bool disposeInitiated;
         private delegate Image GetSnapshotDelegate();
@@ -81,12 +81,12 @@ namespace Ixdalin.Vms.Client.MonitorWallControl.View
             BackColor = System.Drawing.Color.FromArgb(MonitorWallConstants.ColorBackgroundRed, MonitorWallConstants.ColorBackgroundGreen, MonitorWallConstants.ColorBackgroundBlue);
 
             contextMenuStrip = new ContextMenuStrip();
-            toolStripMenuItemClearCell = new ToolStripMenuItem { Text = Resources.Resources.ContextMenuClear };
-            contextMenuStrip.Items.Add(toolStripMenuItemClearCell);
-            toolStripMenuItemClearCell.Click += OnClickClearCell;
-            toolStripMenuItemClearAll = new ToolStripMenuItem { Text = Resources.Resources.ContextMenuClearAll };
-            contextMenuStrip.Items.Add(toolStripMenuItemClearAll);
-            toolStripMenuItemClearAll.Click += OnClickClearAll;
+            menuItemClearCell = new ToolStripMenuItem { Text = Resources.Resources.ContextMenuClear };
+            contextMenuStrip.Items.Add(menuItemClearCell);
+            menuItemClearCell.Click += OnClickClearCell;
+            menuItemClearAll = new ToolStripMenuItem { Text = Resources.Resources.ContextMenuClearAll };
+            contextMenuStrip.Items.Add(menuItemClearAll);
+            menuItemClearAll.Click += OnClickClearAll;
 
             cbLayout.Enabled = false;
             brushDialogBackground = new SolidBrush(System.Drawing.Color.FromArgb(MonitorWallConstants.ColorBackgroundRed, MonitorWallConstants.ColorBackgroundGreen, MonitorWallConstants.ColorBackgroundBlue));
